@@ -23,9 +23,11 @@ namespace StandInServers
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls(url);
             var app = builder.Build();
-            MapBackend(app);
-            MapGradeSpeed(app);
-            MapTxConnect(app);
+            MapBackend(app);      // content folder and DebugOutput (Backend.cs)
+            MapDistricts(app);    // the district list the app loads at start (Districts.cs)
+            MapBranded(app);      // branded grade info for grades: pages (Branded.cs)
+            MapGradeSpeed(app);   // GradeSpeed portal (GradeSpeedPortal.cs)
+            MapTxConnect(app);    // txConnect portal (TxConnectPortal.cs)
             return app;
         }
 
@@ -41,5 +43,7 @@ namespace StandInServers
         static partial void MapBackend(WebApplication app);
         static partial void MapGradeSpeed(WebApplication app);
         static partial void MapTxConnect(WebApplication app);
+        static partial void MapDistricts(WebApplication app);
+        static partial void MapBranded(WebApplication app);
     }
 }
