@@ -1,7 +1,6 @@
 using System;
 using Telranix.Utilities;
 using Galmeza.WebParsing;
-using Xamarin.Auth;
 using System.Net;
 using System.Net.Http;
 using System.IO;
