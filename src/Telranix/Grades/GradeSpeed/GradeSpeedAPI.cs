@@ -1469,7 +1469,7 @@ namespace Telranix.Grades.GradeSpeed
                 SetCapabilities(page);
                 string studentName = page.Find("#lblStudent").Text()
                     .FixWhiteSpace();
-                students.Add(studentName, credentials.Username, "", credentials.SchoolName);
+                students.Add(studentName, credentials.Username, credentials.SchoolName, "");
                 students.CurrentStudentId = credentials.Username;
             }
             return students;
