@@ -224,11 +224,12 @@ namespace Galmeza.WebAPIClient
 
 		private async Task<HttpResponseMessage> RequestNoCache(HttpRequestMessage request, TimeSpan timeout)
 		{
-			// Timeout is set on the shared client before each send, so concurrent requests with
-			// different timeouts override each other.
-			this.HttpClient.Timeout = timeout;
-			var response = await this.HttpClient.SendAsync(request, cts.Token).ConfigureAwait(false);
-			return response;
+			// Each send gets its own timeout through a token linked to the shared one; the shared
+			// client's Timeout cannot change once it has sent a request.
+			using (var requestCts = CancellationTokenSource.CreateLinkedTokenSource (cts.Token)) {
+				requestCts.CancelAfter (timeout);
+				return await this.HttpClient.SendAsync(request, requestCts.Token).ConfigureAwait(false);
+			}
 		}
 
 		private int p_messageCount = 0;

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Galmeza.WebAPIClient;
+using Xunit;
+
+namespace ParentConnectionMobile.Tests
+{
+    /// <summary>Job L1: the app's web API client against the stand-in backend.</summary>
+    public class APIClientTests : IDisposable
+    {
+        static readonly string Content = Path.Combine(AppContext.BaseDirectory, "content");
+        readonly string cachePath = Path.Combine(Path.GetTempPath(), "l1-" + Guid.NewGuid().ToString("N"));
+        readonly List<string> files = new List<string>();
+
+        // Writes a file into the served content folder and gives its relative URL.
+        string Write(string name, string text)
+        {
+            name ??= "l1-" + Guid.NewGuid().ToString("N") + ".xml";
+            File.WriteAllText(Path.Combine(Content, name), text);
+            files.Add(name);
+            return name;
+        }
+
+        APIClient Client(string root) => new APIClient(cachePath) { SiteRootUrl = root };
+
+        static Task PastTTL() => Task.Delay(StandInServers.Servers.ContentMaxAge * 1000 + 300);
+
+        public void Dispose()
+        {
+            files.ForEach(f => File.Delete(Path.Combine(Content, f)));
+            if (Directory.Exists(cachePath)) Directory.Delete(cachePath, true);
+        }
+
+        [Fact]
+        public async Task GetAsyncCachesPagesAndGetObjectAsyncReadsJson()
+        {
+            var (app, root) = await StandInServers.Servers.StartAsync();
+            var client = Client(root);
+            var page = Write(null, "<Label Text=\"one\"/>");
+            var json = Write("l1-" + Guid.NewGuid().ToString("N") + ".json", "{\"Columns\": 4}");
+
+            var first = await client.GetAsync(page);
+            Assert.Equal("<Label Text=\"one\"/>", first.ResponseString);
+            Assert.StartsWith("text/xml", first.GetResponseHeader("Content-Type"));
+            Assert.True(first.CacheWithinTTL());
+            Assert.Equal(4, (await client.GetObjectAsync<Dictionary<string, int>>(json))["Columns"]);
+
+            // Within the TTL the cache answers: a change on the server is not seen yet.
+            Write(page, "<Label Text=\"two\"/>");
+            Assert.Equal("<Label Text=\"one\"/>", (await client.GetAsync(page)).ResponseString);
+            await app.StopAsync();
+        }
+
+        [Fact]
+        public async Task StaleEntryIsKeptWhenUnchangedAndReplacedWhenChanged()
+        {
+            var (app, root) = await StandInServers.Servers.StartAsync();
+            var client = Client(root);
+            var same = Write(null, "<Label Text=\"same\"/>");
+            var changed = Write(null, "<Label Text=\"old\"/>");
+            var key = (await client.GetAsync(same)).CacheKey;
+            var oldKey = (await client.GetAsync(changed)).CacheKey;
+            Write(changed, "<Label Text=\"newer\"/>");  // other length: the ETag counts whole seconds
+            await PastTTL();
+
+            var kept = await client.GetAsync(same);
+            Assert.Equal(key, kept.CacheKey);
+            Assert.True(kept.CacheWithinTTL());
+            Assert.Equal("<Label Text=\"same\"/>", kept.ResponseString);
+
+            var replaced = await client.GetAsync(changed);
+            Assert.NotEqual(oldKey, replaced.CacheKey);
+            Assert.True(replaced.CacheWithinTTL());
+            Assert.Equal("<Label Text=\"newer\"/>", (await client.GetAsync(changed)).ResponseString);
+            await app.StopAsync();
+        }
+
+        [Fact]
+        public async Task ServerStoppedCachedUrlAnswersAndUncachedThrows()
+        {
+            var (app, root) = await StandInServers.Servers.StartAsync();
+            var client = Client(root);
+            var page = Write(null, "<Label Text=\"kept\"/>");
+            await client.GetAsync(page);
+            await app.StopAsync();
+            await PastTTL();
+
+            // The stale entry's revalidation fails, so the cached copy answers.
+            Assert.Equal("<Label Text=\"kept\"/>", (await client.GetAsync(page)).ResponseString);
+            // Nothing cached and the network reported down (as the app's reachability check does).
+            client.NetworkReachabilityDelegate = () => false;
+            await Assert.ThrowsAsync<APIClientConnectionException>(() => client.GetAsync(Write(null, "<Label/>")));
+        }
+
+        [Fact]
+        public async Task EveryDebugOutputReachesTheServer()
+        {
+            var (app, root) = await StandInServers.Servers.StartAsync();
+            var client = Client(root);
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                await client.DebugOutputAsync("first message");
+                await client.DebugOutputAsync("second message");
+            }
+            finally
+            {
+                Console.SetOut(console);
+                await app.StopAsync();
+            }
+            Assert.Matches("DebugOutput #1 .*: first message", output.ToString());
+            Assert.Matches("DebugOutput #2 .*: second message", output.ToString());
+        }
+    }
+}
