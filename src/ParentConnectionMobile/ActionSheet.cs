@@ -1,9 +1,4 @@
 using System;
-using Android.App;
-using Android.Content;
-using Android.OS;
-using Android.Views;
-using Android.Widget;
 
 namespace ParentConnectionMobile
 {

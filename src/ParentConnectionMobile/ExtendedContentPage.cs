@@ -9,7 +9,7 @@ namespace ParentConnectionMobile
     public class ExtendedContentPage : ContentPage, IPageOrientation
     {
         public static readonly BindableProperty OrientationProperty =
-            BindableProperty.Create("Source", typeof(PageOrientation), typeof(ExtendedContentPage), PageOrientation.Any);
+            BindableProperty.Create("Orientation", typeof(PageOrientation), typeof(ExtendedContentPage), PageOrientation.Any);
         public PageOrientation Orientation
         {
             get { return (PageOrientation)GetValue(OrientationProperty); }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 
 using Telranix.Grades;
-using Telranix.Grades.Abstractions;
 using System.Threading.Tasks;
 using Galmeza;
 using Galmeza.WebAPIClient;

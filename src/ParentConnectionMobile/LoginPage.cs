@@ -5,8 +5,6 @@ using System.IO;
 using Xamarin.Forms;
 
 using Galmeza;
-using Galmeza.Net.Http;
-using Telranix.Grades.Abstractions;
 using Telranix.Grades;
 
 namespace ParentConnectionMobile

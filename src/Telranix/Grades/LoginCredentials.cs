@@ -55,6 +55,11 @@ namespace Telranix.Grades
 
     public class LoginCredentialsCollection : Collection<LoginCredentials>
     {
+        /// <summary>
+        /// The districts the accounts were loaded against, which a login offers.
+        /// </summary>
+        public Districts Districts { get; set; }
+
         public int IndexOf(string userId)
         {
             for (int i = 0; i < Count; i++)
