@@ -95,6 +95,7 @@ namespace Galmeza.WebParsing
         {
             var c = new Complex();
             char combinator = Eat('>') ? '>' : ' ';
+            SkipSpace();
             while (true)
             {
                 c.Combinators.Add(combinator);
@@ -205,6 +206,7 @@ namespace Galmeza.WebParsing
             {
                 throw Error();
             }
+            SkipSpace();
             Func<HtmlNode, bool> test;
             if (pseudo == "not")
             {
@@ -253,14 +255,13 @@ namespace Galmeza.WebParsing
             }
         }
 
-        // Skips white space around the character when it is next.
+        // Skips white space before the character when it is next.
         private bool Eat(char c)
         {
             SkipSpace();
             if (p_pos < p_text.Length && p_text[p_pos] == c)
             {
                 p_pos++;
-                SkipSpace();
                 return true;
             }
             return false;
