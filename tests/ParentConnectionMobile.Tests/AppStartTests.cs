@@ -152,10 +152,10 @@ namespace ParentConnectionMobile.Tests
             StudentMasterDetailPage first = StudentsPage(out _);
             Tap(Find<ListView>(first.Master), i => ((StudentMasterDetailPage.MenuItem)i).Text == "Add Account");
             Run(() => Find<LoginView>(Main) != null);
-            Login("Riverbend ISD", "Parent", "pking", "Willow#90");
+            Login("Lakeview ISD", "Parent", "pdoe", "Maple#12");
             Run(() => Main != first && Main is StudentMasterDetailPage);
 
-            // The portal now rejects pking's saved password: the next start drops it and opens proe.
+            // The portal now rejects pdoe's saved password: the next start drops it and opens proe.
             var districts = new Districts();
             districts.LoadDistrictsAsync(Config.GetAPIClient()).Wait();
             LoginCredentialsCollection saved = AccountUtilities.LoadCredentials(districts);
@@ -194,16 +194,16 @@ namespace ParentConnectionMobile.Tests
 
             Tap(Find<ListView>(page.Master), i => ((StudentMasterDetailPage.MenuItem)i).Text == "Add Account");
             Run(() => Find<LoginView>(Main) != null);
-            Login("Riverbend ISD", "Parent", "pking", "Willow#90");
+            Login("Lakeview ISD", "Parent", "proe", "Cedar#34");
             Run(() => Main != page && Main is StudentMasterDetailPage);
             StudentsPage(out var menu);
-            Assert.Equal(new[] { "pdoe", "King, Noah", "Add Account" }, menu);
+            Assert.Equal(new[] { "pdoe", "Roe, Sam", "Add Account" }, menu);
 
             page = (StudentMasterDetailPage)Main;
             Tap(Find<ListView>(page.Master), i => ((StudentMasterDetailPage.MenuItem)i).Text == "pdoe");
             Run(() => Main != page && Main is StudentMasterDetailPage);
             StudentsPage(out menu);
-            Assert.Equal(new[] { "Doe, John", "Doe, Jane", "pking", "Add Account" }, menu);
+            Assert.Equal(new[] { "Doe, John", "Doe, Jane", "proe", "Add Account" }, menu);
         }
     }
 }

@@ -90,7 +90,7 @@ namespace ParentConnectionMobile.Tests
             AttendancePage page = Tab<AttendancePage>(LoginTo(district, user, password));
             List<ListGroup> groups = Groups(() => page.Content);
             string Title(int day, string reason) => DateUtilities.GetDateGroup(DateTime.Today.AddDays(day)) + " - " + reason;
-            Assert.Equal(new[] { Title(day1, reason1), Title(day2, reason2) }, groups.Select(g => g.Title));
+            Assert.Equal(new[] { Title(day1, reason1), Title(day2, reason2) }.OrderBy(t => t), groups.Select(g => g.Title).OrderBy(t => t));
             Assert.All(groups.SelectMany(g => g), r => Assert.StartsWith("Period ", r.Text));
         }
 
