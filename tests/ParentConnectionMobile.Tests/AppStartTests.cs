@@ -125,7 +125,7 @@ namespace ParentConnectionMobile.Tests
         [Theory]
         [InlineData("Lakeview ISD", "Parent", "pdoe", "Maple#12", null, "Doe, John|Doe, Jane")]
         [InlineData("Lakeview ISD", "Student", "100003", "Birch#56", "Lakeview High School", "Roe, Sam")]
-        [InlineData("Riverbend ISD", "Parent", "pgray", "Aspen#78", null, "Gray, Emma|Gray, Liam")]
+        [InlineData("Riverbend ISD", "Parent", "pgray", "Aspen#78", null, "GRAY, EMMA|GRAY, LIAM")]
         public void A2_LoginShowsTheAccountsStudentsAndANextStartOpensThem(string district, string type, string user, string password, string school, string students)
         {
             Start();

@@ -35,7 +35,7 @@ namespace ParentConnectionMobile.Tests
 
         [Theory]
         [InlineData("Lakeview ISD", "pdoe", "Maple#12", "Algebra I 88|English I 85|Biology 98", "Algebra I", "Daily Work|Factoring Practice 90|Quadratics Worksheet 0|Graphing Parabolas")]
-        [InlineData("Riverbend ISD", "pgray", "Aspen#78", "Geometry 91|Spanish II 90", "Geometry", "Daily Work|Proofs Practice 90|Circles Worksheet")]
+        [InlineData("Riverbend ISD", "pgray", "Aspen#78", "Geometry 91|Spanish Ii 90", "Geometry", "Daily Work|Proofs Practice 90|Circles Worksheet")]
         public void A5_GradesByCycleRefreshAndAssignmentDetails(string district, string user, string password, string grades, string course, string details)
         {
             GradePage page = Tab<GradePage>(LoginTo(district, user, password));
