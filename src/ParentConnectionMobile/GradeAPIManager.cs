@@ -35,8 +35,6 @@ namespace ParentConnectionMobile
 
     public delegate void LoginFailedCallback(LoginCredentials credentials, Page page, GradeAPIManager gradeAPI, Exception ex);
 
-    public delegate void CredentialsChangedDelegate(LoginCredentialsCollection credentialsCollection);
-
     /// <summary>
     /// Assignment grades received callback.
     /// </summary>
