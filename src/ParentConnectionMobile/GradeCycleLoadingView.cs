@@ -24,8 +24,6 @@ namespace ParentConnectionMobile
         public bool IsNextPage { get; set; }
         public bool IsPreviousPage { get; set; }
 
-        public Cycle Cycle { get { return p_cycle; } }
-
         public GradeCycleLoadingView(LoginCredentials credentials, GradeAPIManager gradeAPI, Cycle cycle)
         {
             p_credentials = credentials;

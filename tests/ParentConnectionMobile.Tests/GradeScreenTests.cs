@@ -42,10 +42,14 @@ namespace ParentConnectionMobile.Tests
             Run(() => page.Content is PagedCarouselLayout);
             var carousel = (PagedCarouselLayout)page.Content;
             var cycle = (GradeCycleLoadingView)carousel.Children[carousel.SelectedIndex];
-            Assert.Equal((CycleGradeTypes.Cycle, 5), (cycle.Cycle.CycleGradeType, cycle.Cycle.CycleNumber));
             Run(() => cycle.Content is ListView);
             var list = (ListView)cycle.Content;
+            Assert.Equal("5th Grading Period", ((Label)list.Header).Text);
             Assert.Equal(grades.Split('|'), list.ItemsSource.Cast<ListRow>().Select(r => r.Text + " " + r.Value));
+            int selected = carousel.SelectedIndex;
+            carousel.GestureRecognizers.OfType<SwipeGestureRecognizer>().First(g => g.Direction == SwipeDirection.Right).SendSwiped(carousel, SwipeDirection.Right);
+            Assert.Equal(selected - 1, carousel.SelectedIndex);
+            carousel.SelectedIndex = selected;
 
             list.RefreshCommand.Execute(null);
             Run(() => page.Content != carousel && page.Content is PagedCarouselLayout);
@@ -117,12 +121,13 @@ namespace ParentConnectionMobile.Tests
             var (page, _) = Page((CycleGradeTypes.Cycle, 1, new[] { "90" }), (CycleGradeTypes.Cycle, 2, new[] { "88", "" }),
                 (CycleGradeTypes.Semester, 1, new[] { "89" }), (CycleGradeTypes.Cycle, 3, new[] { "", " " }), (CycleGradeTypes.Cycle, 4, new string[0]));
             var carousel = (PagedCarouselLayout)page.Content;
-            Assert.Equal(new[] { 1, 2, 1, 3 }, carousel.Children.Cast<GradeCycleLoadingView>().Select(v => v.Cycle.CycleNumber));
             Assert.Equal(1, carousel.SelectedIndex);
             // The page shown and its neighbours load; the one two away is only deferred.
-            Run(() => carousel.Children.Take(3).All(v => ((GradeCycleLoadingView)v).IsInitialized()));
-            Run(() => ((GradeCycleLoadingView)carousel.Children[3]).IsInitialized());
+            Run(() => carousel.Children.All(v => ((ContentView)v).Content is ListView));
+            Assert.Equal(new[] { "1st Grading Period", "2nd Grading Period", "1st Semester Average", "3rd Grading Period" },
+                carousel.Children.Select(v => ((Label)((ListView)((ContentView)v).Content).Header).Text));
             Assert.False(((GradeCycleLoadingView)carousel.Children[0]).IsDeferred());
+            Assert.True(((GradeCycleLoadingView)carousel.Children[3]).IsDeferred());
         }
 
         [Fact]
