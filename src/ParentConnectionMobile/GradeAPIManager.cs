@@ -35,6 +35,8 @@ namespace ParentConnectionMobile
 
     public delegate void LoginFailedCallback(LoginCredentials credentials, Page page, GradeAPIManager gradeAPI, Exception ex);
 
+    public delegate void CredentialsChangedDelegate(LoginCredentialsCollection credentialsCollection);
+
     /// <summary>
     /// Assignment grades received callback.
     /// </summary>
