@@ -13,10 +13,10 @@ namespace ParentConnectionMobile
         /// </summary>
         public CalendarPage()
         {
-            // Despite its name, week is used as the month number. The calendar is fixed to January
-            // of the given year.
-            int week = 1;
-            int year = 2016;
+            // Despite its name, week is used as the month number. The calendar shows the current
+            // month.
+            int week = DateTime.Today.Month;
+            int year = DateTime.Today.Year;
             int daysInMonth = DateTime.DaysInMonth(year, week);
             DayOfWeek[] weekDays = (DayOfWeek[])Enum.GetValues(typeof(DayOfWeek));
 

@@ -366,7 +366,7 @@ namespace ParentConnectionMobile.MobileUI
             Context newContext = new Context(uri, parentContext, apiClient, target);
             // The form's page is loaded from the server before it is pushed, so a load failure
             // leaves the navigation stack untouched.
-            await PageUtilities.GetPageAsync(newContext, uri.PathAndQuery);
+            newContext.Page = await PageUtilities.GetPageAsync(newContext, uri.PathAndQuery);
             await PushPageAsync(parentContext, newContext, animated);
             return newContext;
         }

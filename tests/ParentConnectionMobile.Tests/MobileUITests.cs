@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.OS;
+using ParentConnectionMobile.MobileUI;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xunit;
+
+namespace ParentConnectionMobile.Tests
+{
+    /// <summary>
+    /// The app on the stand-in platform against the stand-in backend: hrefs are opened as App opens a
+    /// notification's LaunchUrl, and the main loop is pumped until the pages are shown.
+    /// </summary>
+    public abstract class PhoneTest : IAsyncLifetime
+    {
+        protected static readonly string Content = Path.Combine(AppContext.BaseDirectory, "content");
+        protected Microsoft.AspNetCore.Builder.WebApplication Server;
+        protected string Root;
+        protected readonly List<string> Alerts = new List<string>();
+        protected readonly Queue<string> Answers = new Queue<string>();
+        readonly string files = Path.Combine(Path.GetTempPath(), "i8-" + Guid.NewGuid().ToString("N"));
+
+        public async Task InitializeAsync()
+        {
+            (Server, Root) = await StandInServers.Servers.StartAsync();
+            Environment.SetEnvironmentVariable("PARENTCONNECTION_API_URL", Root);
+            Environment.SetEnvironmentVariable("ANDROID_FILES_DIR", files);
+            Forms.Init(Android.App.Application.Context, null);
+            Forms.PlatformRequests.Clear();
+            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) =>
+            {
+                Alerts.Add(alert.Title + ": " + alert.Message);
+                alert.SetResult(Answers.Count > 0 && Answers.Dequeue() == alert.Accept);
+            });
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, sheet) =>
+            {
+                Alerts.Add("Sheet: " + string.Join(", ", sheet.Buttons));
+                sheet.SetResult(Answers.Count > 0 ? Answers.Dequeue() : sheet.Cancel);
+            });
+            Run(async () =>
+            {
+                Application.Current = new App();
+                Application.Current.MainPage = new NavigationPage(new ContentPage());
+                return true;
+            });
+        }
+
+        public async Task DisposeAsync()
+        {
+            MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
+            MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
+            await Server.StopAsync();
+            if (Directory.Exists(files)) Directory.Delete(files, true);
+        }
+
+        protected static T Run<T>(Func<Task<T>> action)
+        {
+            Task<T> task = null;
+            Looper.MainLooper.Post(() => task = action());
+            Until(() => task != null && task.IsCompleted);
+            return task.GetAwaiter().GetResult();
+        }
+
+        protected static void Until(Func<bool> condition) => Assert.True(Looper.MainLooper.RunUntil(condition, TimeSpan.FromSeconds(10)));
+
+        protected static Page MainPage => Application.Current.MainPage;
+
+        /// <summary>Opens an href over the main page as App opens a notification's LaunchUrl.</summary>
+        protected static Context Open(string href) => Run(() => App.OpenUrlAsync(MainPage, href));
+
+        protected static Page Top => MainPage.Navigation.ModalStack.LastOrDefault() is NavigationPage modal ? modal.CurrentPage
+            : MainPage is NavigationPage navigation ? navigation.CurrentPage : MainPage;
+
+        /// <summary>Taps a button, toolbar item or tappable view as the user would.</summary>
+        protected static void Tap(object element)
+        {
+            Looper.MainLooper.Post(() =>
+            {
+                if (element is Button button) button.SendClicked();
+                else if (element is MenuItem item) ((IMenuItemController)item).Activate();
+                else foreach (var tap in ((View)element).GestureRecognizers.OfType<TapGestureRecognizer>()) tap.SendTapped((View)element);
+            });
+            Looper.MainLooper.RunPending();
+        }
+    }
+
+    public class MobileUITests : PhoneTest
+    {
+        [Fact]
+        public void FormPageShowsItsViewsRunsItsScriptsAndFollowsLinks()
+        {
+            Context home = Open("form:Forms/Start.xml");
+            var page = Assert.IsType<ContentPage>(home.Page);
+            Until(() => Top == page);
+            Assert.Equal("Home", page.Title);
+            var greeting = (Label)home.GetElementById("greeting");
+            Assert.Equal("Welcome to " + new Navigator(home).appName, greeting.Text);
+            Assert.Equal(Color.FromHex("#336699"), greeting.TextColor);
+            Assert.Equal(20, greeting.FontSize);
+            Assert.Equal("Open Sans", greeting.FontFamily);
+            Assert.Equal(Color.FromHex("#336699"), ((NavigationPage)MainPage).BarBackgroundColor);
+            Assert.Equal("Your name", ((Entry)home.GetElementById("name")).Placeholder);
+            Assert.Equal("Calendar", Assert.Single(page.ToolbarItems).Text);
+
+            Tap(home.GetElementById("stay"));
+            Until(() => ((Label)home.GetElementById("scriptResult")).Text == "stayed Stay here");
+            Assert.Same(page, Top);
+
+            Tap(home.GetElementById("aboutLink"));
+            Until(() => Top.Title == "About");
+        }
+    }
+}
