@@ -78,6 +78,7 @@ namespace ParentConnectionMobile.Tests
         /// <summary>Taps a button, toolbar item or tappable view as the user would.</summary>
         protected static void Tap(object element)
         {
+            Until(() => !MobileUI.Navigation.Navigating);
             Looper.MainLooper.Post(() =>
             {
                 if (element is Button button) button.SendClicked();
@@ -112,6 +113,105 @@ namespace ParentConnectionMobile.Tests
 
             Tap(home.GetElementById("aboutLink"));
             Until(() => Top.Title == "About");
+        }
+
+        [Fact]
+        public void ModalOpensWithCloseAndRootReplacesTheMainPage()
+        {
+            Context home = Open("form:Forms/Home.xml");
+            Tap(home.GetElementById("settingsLink"));
+            Until(() => MainPage.Navigation.ModalStack.Count == 1 && Top is SettingsPage);
+            Tap(Top.ToolbarItems.Single(item => item.Text == "Close"));
+            Until(() => MainPage.Navigation.ModalStack.Count == 0);
+            Tap(home.GetElementById("restartLink"));
+            Until(() => MainPage is ExtendedNavigationPage root && root.CurrentPage.Title == "About");
+        }
+
+        [Fact]
+        public void PopAndCloseHrefsAndJavascriptDoWhatTheySay()
+        {
+            Context home = Open("form:Forms/Home.xml");
+            foreach (string close in new[] { "popModal", "closeModal" })
+            {
+                Tap(home.GetElementById("detailsLink"));
+                Until(() => MainPage.Navigation.ModalStack.Count == 1 && Top.Title == "About");
+                Tap(home.ChildContext.GetElementById(close));
+                Until(() => MainPage.Navigation.ModalStack.Count == 0);
+            }
+            Tap(home.GetElementById("aboutLink"));
+            Until(() => Top.Title == "About");
+            Context about = home.ChildContext;
+            Tap(about.GetElementById("deeper"));
+            Until(() => Top == about.ChildContext?.Page);
+            Context deeper = about.ChildContext;
+            Tap(deeper.GetElementById("run"));
+            Assert.Equal("ran a script", ((Label)deeper.GetElementById("message")).Text);
+            Tap(deeper.GetElementById("back"));
+            Until(() => Top == about.Page);
+            Tap(about.GetElementById("top"));
+            Until(() => ((NavigationPage)MainPage).Navigation.NavigationStack.Count == 1);
+        }
+
+        [Fact]
+        public void DynamicContentPageShowsItsSourceAndLaterChanges()
+        {
+            string news = Path.Combine(Content, "Views", "News.xml"), original = File.ReadAllText(news);
+            try
+            {
+                Context page = Open("form:Forms/News.xml");
+                var dynamic = Assert.IsType<DynamicContentPage>(page.Page);
+                Run(async () => { dynamic.SendAppearing(); return true; });
+                Until(() => dynamic.Content is StackLayout layout && layout.Children.Count == 2 && ((ContentView)layout.Children[1]).Content is Label);
+                Assert.Equal("School opens on Monday", ((Label)((StackLayout)dynamic.Content).Children[0]).Text);
+                Assert.Equal("Sunny all week", ((Label)((ContentView)((StackLayout)dynamic.Content).Children[1]).Content).Text);
+                File.WriteAllText(news, original.Replace("School opens on Monday", "School closed for snow"));
+                // The user leaves the page and comes back: the platform hides and shows it again.
+                Run(async () => { dynamic.SendDisappearing(); dynamic.SendAppearing(); return true; });
+                Until(() => dynamic.Content is StackLayout layout && ((Label)layout.Children[0]).Text == "School closed for snow");
+            }
+            finally
+            {
+                File.WriteAllText(news, original);
+            }
+        }
+
+        [Fact]
+        public void ScriptsReadNavigatorRunATimerAndLogToTheServer()
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
+            Environment.SetEnvironmentVariable("DEVICE_LOCATION", "29.76,-95.37");
+            try
+            {
+                Context page = Open("form:Forms/Script.xml");
+                Until(() => ((Label)page.GetElementById("ticks")).Text == "3" && ((Label)page.GetElementById("location")).Text != null);
+                Assert.Equal(Config.GetAPIClient().UserAgent, ((Label)page.GetElementById("agent")).Text);
+                Assert.Equal(new XLabs.Platform.Services.Network().IsReachable() ? "online" : "offline", ((Label)page.GetElementById("online")).Text);
+                Assert.Equal("29.76,-95.37", ((Label)page.GetElementById("location")).Text);
+                Until(() => output.ToString().Contains(": timer stopped after 3 ticks"));
+                Assert.Contains(": device page opened on Android", output.ToString());
+                Looper.MainLooper.RunUntil(() => false, TimeSpan.FromMilliseconds(100));
+                Assert.Equal("3", ((Label)page.GetElementById("ticks")).Text);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Environment.SetEnvironmentVariable("DEVICE_LOCATION", null);
+            }
+        }
+
+        [Fact]
+        public void CalendarShowsThisMonth()
+        {
+            Context home = Open("form:Forms/Home.xml");
+            Tap(home.Page.ToolbarItems[0]);
+            Until(() => Top is CalendarPage);
+            var days = ((Grid)((CalendarPage)Top).Content).Children.Skip(7).Cast<Label>().ToList();
+            DateTime first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            var one = days.First(day => day.Text == "1" && Grid.GetRow(day) > 0 && Grid.GetColumn(day) == (int)first.DayOfWeek);
+            Assert.Equal(1, Grid.GetRow(one));
+            Assert.Contains(days, day => day.Text == DateTime.DaysInMonth(first.Year, first.Month).ToString());
         }
     }
 }
