@@ -75,6 +75,8 @@ namespace ParentConnectionMobile.Tests
         protected static Page Top => MainPage.Navigation.ModalStack.LastOrDefault() is NavigationPage modal ? modal.CurrentPage
             : MainPage is NavigationPage navigation ? navigation.CurrentPage : MainPage;
 
+        protected static View Shown => ((ContentPage)Top).Content;
+
         /// <summary>Taps a button, toolbar item or tappable view as the user would.</summary>
         protected static void Tap(object element)
         {

@@ -30,6 +30,7 @@ namespace Xamarin.Forms
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             DependencyService.Register<IDeserializer, Deserializer>();
+            PhoneApps.Subscribe();
             IsInitialized = true;
         }
 

@@ -1,0 +1,144 @@
+using System;
+using System.IO;
+using System.Linq;
+using Android.OS;
+using ParentConnectionMobile.MobileUI;
+using Xamarin.Forms;
+using Xunit;
+
+namespace ParentConnectionMobile.Tests
+{
+    public class NavigationTargetTests : PhoneTest
+    {
+        static void Apps(string schemes) => Environment.SetEnvironmentVariable("DEVICE_APPS", schemes);
+
+        public NavigationTargetTests() => Apps(null);
+
+        [Fact]
+        public void GridShowsItsIconsOnGridViewPagesAndATapOpensTheHref()
+        {
+            Context menu = Open("grid:Grids/Main.json");
+            var grid = Assert.IsType<GridPage>(menu.Page);
+            Run(async () => { MainPage.Layout(new Rectangle(0, 0, 360, 640)); return true; });
+            Until(() => grid.Content is PagedCarouselLayout carousel && carousel.Children.Count == 3);
+            Assert.Equal("Menu", grid.Title);
+            Assert.Equal("Settings", Assert.IsType<ExtendedToolbarItem>(Assert.Single(grid.ToolbarItems)).Text);
+            var pages = ((PagedCarouselLayout)grid.Content).Children.Cast<ContentView>().Select(page => (StackLayout)page.Content).ToList();
+            var rows = pages[0].Children.Cast<StackLayout>().ToList();
+            Assert.Equal(new[] { 3, 3 }, rows.Select(row => row.Children.Count));
+            var first = (StackLayout)rows[0].Children[0];
+            Assert.Equal(Root + "Images/icon.png", ((UriImageSource)((Image)first.Children[0]).Source).Uri.ToString());
+            Tap(first.Children[1]);
+            Until(() => Top.Title == "Home");
+            Run(() => MainPage.Navigation.PopAsync());
+            Tap(((StackLayout)rows[1].Children[1]).Children[1]);
+            Until(() => Top is WebBrowser web && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "https://www.example.org/" && web.Title == "Web site");
+        }
+
+        [Fact]
+        public void NavOpensTheStacksPagesInOrder()
+        {
+            Context last = Open("nav:Stacks/Welcome.json");
+            Assert.Equal(new[] { "Home", "About" }, MainPage.Navigation.NavigationStack.Skip(1).Select(page => page.Title));
+            Assert.Same(Top, last.Page);
+            Assert.Equal("Home", last.Parent.Page.Title);
+        }
+
+        [Fact]
+        public void AppOpensItsSchemeElseItsStoreIdElseItsUrlInTheApp()
+        {
+            Apps("sampleapp,market");
+            Open("app:Apps/Sample.json");
+            Apps("market");
+            Open("app:Apps/Sample.json");
+            Assert.Equal(new[] { "OpenUri sampleapp://open", "OpenUri market://details?id=org.example.sample" }, Forms.PlatformRequests);
+            Apps("https");
+            Open("app:Apps/Sample.json");
+            Until(() => Top.Title == "About");
+            Assert.Equal(2, Forms.PlatformRequests.Count);
+        }
+
+        [Fact]
+        public void MailSmsAndCallAskThePlatformWithCopyFallbacks()
+        {
+            Apps("mailto,sms,tel");
+            Open("mailto:a@example.org;b@example.org?subject=Hi%20there&body=See%20you");
+            Open("sms:5551234567?body=Hello");
+            Answers.Enqueue("Call (555) 123-4567");
+            Open("tel:5551234567");
+            Until(() => Forms.PlatformRequests.Count == 3);
+            Assert.Equal(new[] { "OpenUri mailto:a@example.org,b@example.org?subject=Hi%20there&body=See%20you", "OpenUri sms:5551234567?body=Hello", "OpenUri tel:5551234567" }, Forms.PlatformRequests);
+            Assert.Equal("Sheet: Call (555) 123-4567, Copy phone number", Alerts.Single());
+
+            Apps("https");
+            Answers.Enqueue("Copy email address");
+            Open("mailto:a@example.org");
+            Answers.Enqueue("Copy phone number");
+            Open("tel:5551234567");
+            Until(() => Forms.PlatformRequests.Count == 5);
+            Assert.Equal(new[] { "Clipboard a@example.org", "Clipboard (555) 123-4567" }, Forms.PlatformRequests.Skip(3));
+            Assert.Equal("Sheet: Copy phone number", Alerts.Last());
+        }
+
+        [Fact]
+        public void ClearCacheAsksClearsAndReportsTheCount()
+        {
+            Open("form:Forms/Home.xml");
+            int cached = Directory.GetFiles(ContentCache.CachePath, "*", SearchOption.AllDirectories).Length;
+            Assert.True(cached >= 2);
+            Answers.Enqueue("No");
+            Open("clearcache:");
+            Assert.Equal(cached, Directory.GetFiles(ContentCache.CachePath, "*", SearchOption.AllDirectories).Length);
+            Answers.Enqueue("Yes");
+            Open("clearcache:");
+            Until(() => Alerts.Count == 3);
+            Assert.Equal("Finished: Successfully deleted " + cached + " file(s).", Alerts[2]);
+            Assert.Empty(Directory.GetFiles(ContentCache.CachePath, "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void BrowserMapAndSettingsOpenTheirPages()
+        {
+            Open("browser:?url=https%3A%2F%2Fwww.example.org%2Fnews%3Fday%3D1&title=News");
+            Until(() => Top is WebBrowser web && web.Title == "News" && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "https://www.example.org/news?day=1");
+            Open("http://www.example.org/a?title=x");
+            Until(() => Top is WebBrowser web && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "http://www.example.org/a?title=x");
+            Open("map:?q=100%20Main%20St");
+            Until(() => Top is MapPage);
+            Assert.Equal("OpenUri geo:0,0?q=100%20Main%20St", Forms.PlatformRequests.Single());
+            Open("settings:");
+            Until(() => Top is SettingsPage settings && ((Label)((StackLayout)settings.Content).Children[0]).Text == "Organization: none");
+        }
+
+        [Fact]
+        public void OrganizationCodeRefusesAnUnknownCodeAndOpensAKnownOnesDefaultPageAsRoot()
+        {
+            Page start = MainPage;
+            Open("districtcode:");
+            var entry = (Entry)((StackLayout)Shown).Children[0];
+            var go = ((StackLayout)Shown).Children[1];
+            entry.Text = "NOWHERE";
+            Tap(go);
+            Until(() => Alerts.Count == 1);
+            Assert.Equal("Organization: No organization has that code.", Alerts[0]);
+            Assert.Same(start, MainPage);
+            Assert.Null(UserPrefs.GetValue("OrganizationCode"));
+            entry.Text = "NORTH";
+            Tap(go);
+            Until(() => MainPage is ExtendedNavigationPage root && root.CurrentPage.Title == "North District");
+            Assert.Equal("NORTH", UserPrefs.GetValue("OrganizationCode"));
+        }
+
+        [Fact]
+        public void OrganizationListChoiceOpensItsDefaultPageAsRoot()
+        {
+            Open("organizationlist:Organizations.json");
+            Until(() => Shown is ScrollView);
+            var buttons = ((StackLayout)((ScrollView)Shown).Content).Children.Cast<Button>().ToList();
+            Assert.Equal(new[] { "North District", "South District" }, buttons.Select(button => button.Text));
+            Tap(buttons[1]);
+            Until(() => MainPage is ExtendedNavigationPage root && root.CurrentPage.Title == "South District");
+            Assert.Equal("SOUTH", UserPrefs.GetValue("OrganizationCode"));
+        }
+    }
+}
