@@ -5,6 +5,8 @@ using Xamarin.Forms.Platform.Android;
 using Android.Content.PM;
 using Android.Views;
 
+[assembly: ExportRenderer(typeof(ParentConnectionMobile.ExtendedContentPage), typeof(ParentConnectionMobile.Android.ExtendedContentPageRenderer))]
+
 namespace ParentConnectionMobile.Android
 {
 	/// <summary>

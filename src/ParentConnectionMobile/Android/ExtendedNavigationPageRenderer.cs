@@ -7,6 +7,8 @@ using Android.Graphics;
 using Android.Widget;
 using Android.Views;
 
+[assembly: ExportRenderer(typeof(ParentConnectionMobile.ExtendedNavigationPage), typeof(ParentConnectionMobile.Android.ExtendedNavigationPageRenderer))]
+
 namespace ParentConnectionMobile.Android
 {
 	/// <summary>

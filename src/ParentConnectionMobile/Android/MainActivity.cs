@@ -83,7 +83,7 @@ namespace ParentConnectionMobile.Android
                         {
                             // Pages that hide the back button are treated as roots too, so back
                             // does not leave them.
-                            if (!Xamarin.Forms.NavigationPage.GetHasBackButton(page))
+                            if (!Xamarin.Forms.NavigationPage.GetHasBackButton(navigationPage.CurrentPage))
                             {
                                 return true;
                             }

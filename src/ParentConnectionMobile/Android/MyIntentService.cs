@@ -113,7 +113,7 @@ namespace ParentConnectionMobile.Android
                     }
                     else if (!string.IsNullOrEmpty(unregistered))
                     {
-                        Config.UnregisterNotifications(registration);
+                        Config.UnregisterNotifications(unregistered);
                     }
                 }
             }

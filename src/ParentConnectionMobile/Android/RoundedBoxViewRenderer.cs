@@ -3,6 +3,8 @@ using Android.Graphics;
 using ParentConnectionMobile.Views;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(RoundedBoxView), typeof(ParentConnectionMobile.Android.RoundedBoxViewRenderer))]
+
 namespace ParentConnectionMobile.Android
 {
     /// <summary>

@@ -3,6 +3,8 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(ParentConnectionMobile.TintImage), typeof(ParentConnectionMobile.Android.TintImageRenderer))]
+
 namespace ParentConnectionMobile.Android
 {
     /// <summary>

@@ -3,8 +3,22 @@ using System.Collections.Generic;
 
 namespace Android.OS
 {
-    public class Bundle
+    public interface IParcelable
+    {
+    }
+
+    public class Bundle : Java.Lang.Object
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        public ICollection<string> KeySet() => values.Keys;
+
+        public Java.Lang.Object Get(string key) => Java.Lang.Object.Box(values.GetValueOrDefault(key));
+
+        public string GetString(string key) => values.GetValueOrDefault(key) as string;
+
+        public void PutString(string key, string value) => values[key] = value;
+
+        internal void Put(string key, object value) => values[key] = value;
     }
 }

@@ -14,6 +14,7 @@ namespace Android.OS
         readonly Queue<Action> actions = new Queue<Action>();
         readonly List<(DateTime Due, TimeSpan Interval, Func<bool> Callback)> timers = new List<(DateTime, TimeSpan, Func<bool>)>();
         readonly LoopSynchronizationContext context;
+        bool ranSinceIdle;
 
         Looper()
         {
@@ -24,6 +25,9 @@ namespace Android.OS
         public Thread Thread { get; private set; } = Thread.CurrentThread;
 
         public bool IsCurrentThread => Thread == Thread.CurrentThread;
+
+        /// <summary>Runs when the loop has nothing left to do after running something: the platform draws a frame then.</summary>
+        internal event Action Idle;
 
         public void Post(Action action)
         {
@@ -51,7 +55,7 @@ namespace Android.OS
             {
                 while (!condition())
                 {
-                    if (!RunOnce())
+                    if (!RunOnce() && !RanIdle())
                     {
                         lock (gate)
                         {
@@ -67,7 +71,7 @@ namespace Android.OS
                                 {
                                     wake = t.Due < wake ? t.Due : wake;
                                 }
-                                Monitor.Wait(gate, wake > now ? wake - now : TimeSpan.Zero);
+                                Monitor.Wait(gate, (int)Math.Clamp((wake - now).TotalMilliseconds, 0, 1000));
                             }
                         }
                     }
@@ -81,15 +85,27 @@ namespace Android.OS
         {
             Run(() =>
             {
-                while (RunOnce())
+                while (RunOnce() || RanIdle())
                 {
                 }
                 return true;
             });
         }
 
+        bool RanIdle()
+        {
+            if (!ranSinceIdle)
+            {
+                return false;
+            }
+            ranSinceIdle = false;
+            Idle?.Invoke();
+            return true;
+        }
+
         bool Run(Func<bool> body)
         {
+            ranSinceIdle = true;
             var previous = SynchronizationContext.Current;
             Thread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(context);
@@ -131,6 +147,7 @@ namespace Android.OS
                     };
                 }
             }
+            ranSinceIdle = true;
             action();
             return true;
         }
