@@ -15,7 +15,7 @@ namespace ParentConnectionMobile
             {
                 root += "/";
             }
-            return new APIClient() { SiteRootUrl = root };
+            return new APIClient(ContentCache.CachePath) { SiteRootUrl = root };
         }
     }
 }

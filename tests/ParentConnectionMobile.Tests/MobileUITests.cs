@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Android.Content;
 using Android.OS;
 using ParentConnectionMobile.MobileUI;
 using Xamarin.Forms;
@@ -29,7 +30,6 @@ namespace ParentConnectionMobile.Tests
             (Server, Root) = await StandInServers.Servers.StartAsync();
             Environment.SetEnvironmentVariable("PARENTCONNECTION_API_URL", Root);
             Environment.SetEnvironmentVariable("ANDROID_FILES_DIR", files);
-            Forms.Init(Android.App.Application.Context, null);
             Forms.PlatformRequests.Clear();
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) =>
             {
@@ -41,12 +41,17 @@ namespace ParentConnectionMobile.Tests
                 Alerts.Add("Sheet: " + string.Join(", ", sheet.Buttons));
                 sheet.SetResult(Answers.Count > 0 ? Answers.Dequeue() : sheet.Cancel);
             });
-            Run(async () =>
-            {
-                Application.Current = new App();
-                Application.Current.MainPage = new NavigationPage(new ContentPage());
-                return true;
-            });
+            Launch(null);
+        }
+
+        /// <summary>Starts the app from its launcher, as a tapped notification with its LaunchUrl does, and waits for the start page.</summary>
+        protected static void Launch(string launchUrl)
+        {
+            Application before = Application.Current;
+            var intent = new Intent(global::Android.App.Application.Context, typeof(ParentConnectionMobile.Android.splashscreen));
+            intent.PutExtra("LaunchUrl", launchUrl);
+            global::Android.App.Application.Context.StartActivity(intent);
+            Until(() => Application.Current != before && MainPage is NavigationPage);
         }
 
         public async Task DisposeAsync()
@@ -162,13 +167,13 @@ namespace ParentConnectionMobile.Tests
             {
                 Context page = Open("form:Forms/News.xml");
                 var dynamic = Assert.IsType<DynamicContentPage>(page.Page);
-                Run(async () => { dynamic.SendAppearing(); return true; });
                 Until(() => dynamic.Content is StackLayout layout && layout.Children.Count == 2 && ((ContentView)layout.Children[1]).Content is Label);
                 Assert.Equal("School opens on Monday", ((Label)((StackLayout)dynamic.Content).Children[0]).Text);
                 Assert.Equal("Sunny all week", ((Label)((ContentView)((StackLayout)dynamic.Content).Children[1]).Content).Text);
                 File.WriteAllText(news, original.Replace("School opens on Monday", "School closed for snow"));
-                // The user leaves the page and comes back: the platform hides and shows it again.
-                Run(async () => { dynamic.SendDisappearing(); dynamic.SendAppearing(); return true; });
+                Open("form:Forms/About.xml");
+                Until(() => Top.Title == "About");
+                Run(() => MainPage.Navigation.PopAsync());
                 Until(() => dynamic.Content is StackLayout layout && ((Label)layout.Children[0]).Text == "School closed for snow");
             }
             finally

@@ -19,13 +19,14 @@ namespace ParentConnectionMobile.Tests
         {
             Context menu = Open("grid:Grids/Main.json");
             var grid = Assert.IsType<GridPage>(menu.Page);
-            Run(async () => { MainPage.Layout(new Rectangle(0, 0, 360, 640)); return true; });
-            Until(() => grid.Content is PagedCarouselLayout carousel && carousel.Children.Count == 3);
+            Until(() => grid.Width > 0 && grid.Content is PagedCarouselLayout carousel
+                && carousel.Children.Count == new GridViewPages(14, 10, 10, grid.Width - 20, grid.Height - 20, 90, 110, 0, 0, 0, 2).Count);
             Assert.Equal("Menu", grid.Title);
             Assert.Equal("Settings", Assert.IsType<ExtendedToolbarItem>(Assert.Single(grid.ToolbarItems)).Text);
             var pages = ((PagedCarouselLayout)grid.Content).Children.Cast<ContentView>().Select(page => (StackLayout)page.Content).ToList();
             var rows = pages[0].Children.Cast<StackLayout>().ToList();
-            Assert.Equal(new[] { 3, 3 }, rows.Select(row => row.Children.Count));
+            Assert.Equal(2, rows.Count);
+            Assert.All(rows, row => Assert.Equal(3, row.Children.Count));
             var first = (StackLayout)rows[0].Children[0];
             Assert.Equal(Root + "Images/icon.png", ((UriImageSource)((Image)first.Children[0]).Source).Uri.ToString());
             Tap(first.Children[1]);
