@@ -39,6 +39,22 @@ namespace ParentConnectionMobile
                 page = new LogoNavigationPage(new ErrorPage("Error", ex, "Try Again", LoadMainPageAsync), "Error");
             }
             ReplaceMainPage(page);
+            if (!string.IsNullOrEmpty(LaunchUrl))
+            {
+                string launchUrl = LaunchUrl;
+                LaunchUrl = null;
+                Device.BeginInvokeOnMainThread(async () => await OpenUrlAsync(page, launchUrl));
+            }
+        }
+
+        /// <summary>
+        /// Opens an href from a root context over the page; over a page without a navigation stack
+        /// the new page opens as a modal.
+        /// </summary>
+        public static Task<MobileUI.Context> OpenUrlAsync(Page page, string href)
+        {
+            var root = new MobileUI.Context(null, null, Config.GetAPIClient(), "") { NavigationPage = page as NavigationPage, Page = page };
+            return MobileUI.Navigation.NavigateAsync(root, href, page is NavigationPage ? "" : "_modal");
         }
 
         /// <summary>

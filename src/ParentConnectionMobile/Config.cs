@@ -17,5 +17,26 @@ namespace ParentConnectionMobile
             }
             return new APIClient() { SiteRootUrl = root };
         }
+
+        /// <summary>
+        /// The push registration token, kept in the platform's store.
+        /// </summary>
+        public static string NotificationToken
+        {
+            get { return UserPrefs.GetValue("NotificationToken"); }
+            set { UserPrefs.SetValue("NotificationToken", value); }
+        }
+
+        /// <summary>
+        /// Forgets the token once the push service reports it unregistered; an empty report
+        /// clears nothing.
+        /// </summary>
+        public static void UnregisterNotifications(string unregistered)
+        {
+            if (!string.IsNullOrEmpty(unregistered))
+            {
+                NotificationToken = null;
+            }
+        }
     }
 }

@@ -64,7 +64,7 @@ namespace Android.OS
     {
         public ParcelFileDescriptor(string path)
         {
-            FileDescriptor = new Java.IO.FileDescriptor(new FileStream(path, FileMode.Create, FileAccess.Write));
+            FileDescriptor = new Java.IO.FileDescriptor(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 0));
         }
 
         public Java.IO.FileDescriptor FileDescriptor { get; }

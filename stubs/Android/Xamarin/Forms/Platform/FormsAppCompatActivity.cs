@@ -116,11 +116,7 @@ namespace Xamarin.Forms.Platform.Android
 
         internal static void Load(FormsAppCompatActivity newActivity, Application newApplication)
         {
-            foreach (var r in renderers.Values)
-            {
-                r.View.Detach();
-            }
-            renderers.Clear();
+            renderers.Keys.ToList().ForEach(Detach);
             (activity, application) = (newActivity, newApplication);
         }
 
@@ -148,14 +144,17 @@ namespace Xamarin.Forms.Platform.Android
             FrameDrawn?.Invoke();
         }
 
+        static void Detach(VisualElement element)
+        {
+            renderers[element].View.Detach();
+            renderers[element].SetElement(null);
+            renderers.Remove(element);
+        }
+
         static void Draw(Page root)
         {
             var shown = Shown(root).OfType<VisualElement>().ToList();
-            foreach (var gone in renderers.Keys.Except(shown).ToList())
-            {
-                renderers[gone].View.Detach();
-                renderers.Remove(gone);
-            }
+            renderers.Keys.Except(shown).ToList().ForEach(Detach);
             foreach (var element in shown.Where(e => !renderers.ContainsKey(e)))
             {
                 Type type = Registrar.Registered.GetHandlerTypeForObject(element);

@@ -13,6 +13,7 @@ using AButton = Android.Widget.Button;
 using AView = Android.Views.View;
 
 [assembly: ExportRenderer(typeof(Page), typeof(PageRenderer))]
+[assembly: ExportRenderer(typeof(FlyoutPage), typeof(FlyoutPageRenderer))]
 [assembly: ExportRenderer(typeof(NavigationPage), typeof(Xamarin.Forms.Platform.Android.AppCompat.NavigationPageRenderer))]
 [assembly: ExportRenderer(typeof(Label), typeof(LabelRenderer))]
 [assembly: ExportRenderer(typeof(Xamarin.Forms.Button), typeof(ButtonRenderer))]
@@ -119,6 +120,35 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnAttachedToWindow() => Element?.SendAppearing();
 
         protected override void OnDetachedFromWindow() => Element?.SendDisappearing();
+    }
+
+    /// <summary>Back closes the flyout while it is presented, as the drawer does.</summary>
+    public class FlyoutPageRenderer : PageRenderer
+    {
+        public FlyoutPageRenderer(Context context) : base(context)
+        {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Page> e)
+        {
+            if (e.OldElement is FlyoutPage old)
+            {
+                old.BackButtonPressed -= OnBackButtonPressed;
+            }
+            if (e.NewElement is FlyoutPage page)
+            {
+                page.BackButtonPressed += OnBackButtonPressed;
+            }
+        }
+
+        void OnBackButtonPressed(object sender, BackButtonPressedEventArgs e)
+        {
+            if (((FlyoutPage)sender).IsPresented)
+            {
+                ((FlyoutPage)sender).IsPresented = false;
+                e.Handled = true;
+            }
+        }
     }
 
     public class BoxRenderer : VisualElementRenderer<BoxView>
