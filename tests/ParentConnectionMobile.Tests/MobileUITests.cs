@@ -1,3 +1,4 @@
+extern alias head;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,9 +49,9 @@ namespace ParentConnectionMobile.Tests
         protected static void Launch(string launchUrl)
         {
             Application before = Application.Current;
-            var intent = new Intent(global::Android.App.Application.Context, typeof(ParentConnectionMobile.Android.splashscreen));
+            var intent = new Intent(Android.App.Application.Context, typeof(head::ParentConnectionMobile.Android.splashscreen));
             intent.PutExtra("LaunchUrl", launchUrl);
-            global::Android.App.Application.Context.StartActivity(intent);
+            Android.App.Application.Context.StartActivity(intent);
             Until(() => Application.Current != before && MainPage is NavigationPage);
         }
 
