@@ -48,7 +48,8 @@ namespace ParentConnectionMobile
     }
 
     /// <summary>
-    /// Mail, text messages and calls, handed to the phone's own apps by URL.
+    /// Mail, text messages and calls, handed to the phone's own apps by URL (mail's addresses go in
+    /// "to=", since a URI takes only one before its "?").
     /// </summary>
     public class Messaging
     {
@@ -61,7 +62,7 @@ namespace ParentConnectionMobile
 
         public void SendEmail(Page page, string[] to, string subject, string body, bool isHtml, bool animated)
         {
-            p_launcher.OpenURL("mailto:" + String.Join(",", to) + "?subject=" + Uri.EscapeDataString(subject ?? "") + "&body=" + Uri.EscapeDataString(body ?? ""));
+            p_launcher.OpenURL("mailto:?to=" + String.Join(",", to) + "&subject=" + Uri.EscapeDataString(subject ?? "") + "&body=" + Uri.EscapeDataString(body ?? ""));
         }
 
         public bool CanSendText()

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Android.Content;
 using Android.OS;
 using ParentConnectionMobile.MobileUI;
 using Xamarin.Forms;
@@ -49,7 +48,7 @@ namespace ParentConnectionMobile.Tests
         protected static void Launch(string launchUrl)
         {
             Application before = Application.Current;
-            var intent = new Intent(Android.App.Application.Context, typeof(head::ParentConnectionMobile.Android.splashscreen));
+            var intent = new Android.Content.Intent(Android.App.Application.Context, typeof(head::ParentConnectionMobile.Android.splashscreen));
             intent.PutExtra("LaunchUrl", launchUrl);
             Android.App.Application.Context.StartActivity(intent);
             Until(() => Application.Current != before && MainPage is NavigationPage);
@@ -172,8 +171,9 @@ namespace ParentConnectionMobile.Tests
                 Assert.Equal("School opens on Monday", ((Label)((StackLayout)dynamic.Content).Children[0]).Text);
                 Assert.Equal("Sunny all week", ((Label)((ContentView)((StackLayout)dynamic.Content).Children[1]).Content).Text);
                 File.WriteAllText(news, original.Replace("School opens on Monday", "School closed for snow"));
+                System.Threading.Thread.Sleep(StandInServers.Servers.ContentMaxAge * 1000 + 300);
                 Open("form:Forms/About.xml");
-                Until(() => Top.Title == "About");
+                Until(() => Top.Title == "About" && Xamarin.Forms.Platform.Android.Platform.GetRenderer(dynamic) == null);
                 Run(() => MainPage.Navigation.PopAsync());
                 Until(() => dynamic.Content is StackLayout layout && ((Label)layout.Children[0]).Text == "School closed for snow");
             }

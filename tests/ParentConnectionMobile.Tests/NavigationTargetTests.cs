@@ -68,7 +68,7 @@ namespace ParentConnectionMobile.Tests
             Answers.Enqueue("Call (555) 123-4567");
             Open("tel:5551234567");
             Until(() => Forms.PlatformRequests.Count == 3);
-            Assert.Equal(new[] { "OpenUri mailto:a@example.org,b@example.org?subject=Hi%20there&body=See%20you", "OpenUri sms:5551234567?body=Hello", "OpenUri tel:5551234567" }, Forms.PlatformRequests);
+            Assert.Equal(new[] { "OpenUri mailto:?to=a@example.org,b@example.org&subject=Hi%20there&body=See%20you", "OpenUri sms:5551234567?body=Hello", "OpenUri tel:5551234567" }, Forms.PlatformRequests);
             Assert.Equal("Sheet: Call (555) 123-4567, Copy phone number", Alerts.Single());
 
             Apps("https");
