@@ -152,10 +152,10 @@ namespace ParentConnectionMobile
 
                 DisplayLoadingView();
 
-                foreach (var c in credentialsCollection)
+                foreach (var c in new System.Collections.Generic.List<LoginCredentials>(credentialsCollection))
                 {
-                    // Requests run one after another. Each successful response adds its own group
-                    // through OnGetStudents.
+                    // Requests run one after another, over a copy: OnLoginFailed removes a rejected
+                    // account meanwhile. Each successful response adds its own group through OnGetStudents.
                     await GradeAPIManager.GetGradeAPI(c).GetStudentsAsync(c, this, OnGetStudents, OnError, OnLoginFailed);
                 }
             }

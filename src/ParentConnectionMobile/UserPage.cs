@@ -6,11 +6,6 @@ using Telranix.Grades;
 namespace ParentConnectionMobile
 {
     /// <summary>
-    /// Called with the changed collection after an account is added or removed.
-    /// </summary>
-    public delegate void CredentialsChangedDelegate(LoginCredentialsCollection credentials);
-
-    /// <summary>
     /// One saved account: its details, and a button that signs it out and removes it.
     /// </summary>
     public class UserPage : ContentPage
@@ -43,8 +38,7 @@ namespace ParentConnectionMobile
                 return c;
             });
             listView.ItemsSource = items;
-            listView.Footer = signOutButton;
-            Content = listView;
+            Content = new StackLayout { Children = { listView, signOutButton } };
         }
 
         static void AddItem(ListViewItems items, string name, string value)

@@ -19,6 +19,7 @@ namespace Telranix.Grades
         public string Id { get; set; }
         public string Name { get; set; }
         public List<DistrictUrl> Urls { get; set; } = new List<DistrictUrl>();
+        public Districts Districts { get; set; }
     }
 
     /// <summary>
