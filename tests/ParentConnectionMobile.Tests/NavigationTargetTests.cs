@@ -141,5 +141,21 @@ namespace ParentConnectionMobile.Tests
             Until(() => MainPage is ExtendedNavigationPage root && root.CurrentPage.Title == "South District");
             Assert.Equal("SOUTH", UserPrefs.GetValue("OrganizationCode"));
         }
+
+        [Fact]
+        public void OtherSchemesGoToThePlatformOnlyWhenSomeAppTakesThem()
+        {
+            Open("geo:29.76,-95.37");
+            Open("zoom:meeting?id=1");
+            Assert.Equal("OpenUri geo:29.76,-95.37", Forms.PlatformRequests.Single());
+            Assert.Empty(Alerts);
+        }
+
+        [Theory]
+        [InlineData("555-123-4567", "(555) 123-4567")]
+        [InlineData("15551234567", "1 (555) 123-4567")]
+        [InlineData("1234567", "123-4567")]
+        [InlineData("25551234567", "25551234567")]
+        public void PhoneNumbersAreShownInTheirUsualForm(string number, string friendly) => Assert.Equal(friendly, PhoneNumberUtility.FriendlyFormat(number));
     }
 }
