@@ -17,8 +17,6 @@ namespace Android.OS
 
         public string GetString(string key) => values.GetValueOrDefault(key) as string;
 
-        public void PutString(string key, string value) => values[key] = value;
-
         internal void Put(string key, object value) => values[key] = value;
     }
 }
