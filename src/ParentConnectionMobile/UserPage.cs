@@ -6,11 +6,6 @@ using Telranix.Grades;
 namespace ParentConnectionMobile
 {
     /// <summary>
-    /// Called with the changed collection after an account is added or removed.
-    /// </summary>
-    public delegate void CredentialsChangedDelegate(LoginCredentialsCollection credentialsCollection);
-
-    /// <summary>
     /// One saved account: its details, and a button that signs it out and removes it.
     /// </summary>
     public class UserPage : ContentPage
