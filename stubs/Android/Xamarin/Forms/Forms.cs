@@ -27,11 +27,20 @@ namespace Xamarin.Forms
         {
             Device.PlatformServices = new AndroidPlatformServices();
             Device.SetIdiom(TargetIdiom.Phone);
+            Device.Info = new PhoneDeviceInfo();
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             DependencyService.Register<IDeserializer, Deserializer>();
             PhoneApps.Subscribe();
             IsInitialized = true;
+        }
+
+        // A phone screen of 360 x 640 device-independent units (ListView measures itself by it).
+        class PhoneDeviceInfo : DeviceInfo
+        {
+            public override Size PixelScreenSize => new Size(1080, 1920);
+            public override Size ScaledScreenSize => new Size(360, 640);
+            public override double ScalingFactor => 3;
         }
 
         class AndroidPlatformServices : IPlatformServices
