@@ -65,7 +65,7 @@ namespace ParentConnectionMobile
             Student defaultStudent = gradeAPI.GetDefaultStudent(students);
             if (defaultStudent != null)
             {
-                Detail = new StudentPage(true, gradeAPI, credentials, defaultStudent, grades, attendanceEvents);
+                Detail = new NavigationPage(new StudentPage(false, gradeAPI, credentials, defaultStudent, grades, attendanceEvents));
             }
             else
             {
@@ -84,7 +84,7 @@ namespace ParentConnectionMobile
             IsPresented = false;
             if (item.Student != null)
             {
-                Detail = new StudentPage(true, p_gradeAPI, p_credentials, item.Student);
+                Detail = new NavigationPage(new StudentPage(false, p_gradeAPI, p_credentials, item.Student));
             }
             else if (item.Credentials != null)
             {

@@ -95,12 +95,20 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A8_BackClosesAnOpenMenuAndADetailWithoutStackIsARoot()
+        public void A8_BackPopsTheDetailClosesAnOpenMenuAndLeavesAtTheDetailRoot()
         {
             MainActivity activity = Launch();
             Login("Lakeview ISD", "Parent", "proe", "Cedar#34");
             Run(() => Main is StudentMasterDetailPage);
             var page = (StudentMasterDetailPage)Main;
+            var detail = (NavigationPage)page.Detail;
+            var pushed = new ContentPage();
+            Post(() => detail.PushAsync(pushed));
+            Run(() => detail.CurrentPage == pushed);
+            Post(activity.OnBackPressed);
+            Run(() => detail.CurrentPage != pushed);
+            Assert.False(Activity.TaskInBackground);
+
             Post(() => page.IsPresented = true);
             Run(() => Platform.GetRenderer(page.Master) != null);
             Post(activity.OnBackPressed);

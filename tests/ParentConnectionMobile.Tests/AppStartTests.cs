@@ -188,9 +188,9 @@ namespace ParentConnectionMobile.Tests
             Start();
             Login("Lakeview ISD", "Parent", "pdoe", "Maple#12");
             StudentMasterDetailPage page = StudentsPage(out _);
-            Assert.Equal("Doe, John", page.Detail.Title);
+            Assert.Equal("Doe, John", ((NavigationPage)page.Detail).RootPage.Title);
             Tap(Find<ListView>(page.Master), i => ((StudentMasterDetailPage.MenuItem)i).Text == "Doe, Jane");
-            Assert.Equal("Doe, Jane", page.Detail.Title);
+            Assert.Equal("Doe, Jane", ((NavigationPage)page.Detail).RootPage.Title);
 
             Tap(Find<ListView>(page.Master), i => ((StudentMasterDetailPage.MenuItem)i).Text == "Add Account");
             Run(() => Find<LoginView>(Main) != null);

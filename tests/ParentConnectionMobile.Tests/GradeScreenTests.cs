@@ -14,15 +14,15 @@ namespace ParentConnectionMobile.Tests
         {
             Start();
             Login(district, "Parent", user, password);
-            return (StudentPage)StudentsPage(out _).Detail;
+            return (StudentPage)((NavigationPage)StudentsPage(out _).Detail).RootPage;
         }
 
         /// <summary>Taps the tab whose page is a T.</summary>
         static T Tab<T>(StudentPage student) where T : Page
         {
-            var tab = student.Children.OfType<NavigationPage>().First(n => n.RootPage is T);
+            var tab = student.Children.OfType<T>().First();
             student.CurrentPage = tab;
-            return (T)tab.RootPage;
+            return tab;
         }
 
         static List<ListGroup> Groups(Func<View> content)
@@ -82,8 +82,8 @@ namespace ParentConnectionMobile.Tests
             Assert.DoesNotContain(groups.SelectMany(g => g), r => r.Text == recent);
 
             // The tab shown last is the one the next start opens on.
-            var next = (StudentPage)((StudentMasterDetailPage)Start()).Detail;
-            Assert.IsType<AssignmentsPage>(((NavigationPage)next.CurrentPage).RootPage);
+            var next = (StudentPage)((NavigationPage)((StudentMasterDetailPage)Start()).Detail).RootPage;
+            Assert.IsType<AssignmentsPage>(next.CurrentPage);
         }
 
         [Theory]
