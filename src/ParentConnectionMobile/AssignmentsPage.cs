@@ -18,8 +18,6 @@ namespace ParentConnectionMobile
         Button p_recentButton = new Button() { Text = "Recent" };
         Button p_upcomingButton = new Button() { Text = "Upcoming" };
 
-        public AssignmentSelection Selection { get; private set; }
-
         public bool IsCurrentPage { get; set; }
         public bool IsNextPage { get; set; }
         public bool IsPreviousPage { get; set; }
@@ -61,7 +59,6 @@ namespace ParentConnectionMobile
 
         void Show(AssignmentSelection selection)
         {
-            Selection = selection;
             p_recentButton.IsEnabled = selection != AssignmentSelection.Recent;
             p_upcomingButton.IsEnabled = selection != AssignmentSelection.Upcoming;
             p_list.Content = new LoadingView();

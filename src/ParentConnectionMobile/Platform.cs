@@ -26,28 +26,21 @@ namespace ParentConnectionMobile
     }
 
     /// <summary>
-    /// The phone's status bar. The shared code only records what the pages ask for; the platform
-    /// head reads it from here.
+    /// The phone's status bar. The Android head leaves it as the app's theme sets it, so what the
+    /// pages ask for changes nothing there.
     /// </summary>
     public class StatusBar
     {
-        public static Color BackgroundColor { get; private set; } = Color.Default;
-        public static Color TextColor { get; private set; } = Color.Default;
-        public static StatusBarStyle Style { get; private set; } = StatusBarStyle.Unknown;
-
         public void SetBackgroundColor(Color color)
         {
-            BackgroundColor = color;
         }
 
         public void SetTextColor(Color color)
         {
-            TextColor = color;
         }
 
         public void SetStatusBarStyle(StatusBarStyle style)
         {
-            Style = style;
         }
     }
 

@@ -89,7 +89,7 @@ namespace ParentConnectionMobile.Tests
 
             // The stale entry's revalidation fails, so the cached copy answers.
             Assert.Equal("<Label Text=\"kept\"/>", (await client.GetAsync(page)).ResponseString);
-            // Nothing cached and the network reported down (as the app's reachability check does).
+            // Nothing cached and the network reported down by the client's reachability delegate.
             client.NetworkReachabilityDelegate = () => false;
             await Assert.ThrowsAsync<APIClientConnectionException>(() => client.GetAsync(Write(null, "<Label/>")));
         }

@@ -33,7 +33,7 @@ namespace ParentConnectionMobile.Tests
             Until(() => Top.Title == "Home");
             Run(() => MainPage.Navigation.PopAsync());
             Tap(((StackLayout)rows[1].Children[1]).Children[1]);
-            Until(() => Top is WebBrowser web && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "https://www.example.org/" && web.Title == "Web site");
+            Until(() => Top is WebBrowser web && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "https://127.0.0.1/" && web.Title == "Web site");
         }
 
         [Fact]
@@ -100,10 +100,10 @@ namespace ParentConnectionMobile.Tests
         [Fact]
         public void BrowserMapAndSettingsOpenTheirPages()
         {
-            Open("browser:?url=https%3A%2F%2Fwww.example.org%2Fnews%3Fday%3D1&title=News");
-            Until(() => Top is WebBrowser web && web.Title == "News" && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "https://www.example.org/news?day=1");
-            Open("http://www.example.org/a?title=x");
-            Until(() => Top is WebBrowser web && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "http://www.example.org/a?title=x");
+            Open("browser:?url=https%3A%2F%2F127.0.0.1%2Fnews%3Fday%3D1&title=News");
+            Until(() => Top is WebBrowser web && web.Title == "News" && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "https://127.0.0.1/news?day=1");
+            Open("http://127.0.0.1/a?title=x");
+            Until(() => Top is WebBrowser web && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "http://127.0.0.1/a?title=x");
             Open("map:?q=100%20Main%20St");
             Until(() => Top is MapPage);
             Assert.Equal("OpenUri geo:0,0?q=100%20Main%20St", Forms.PlatformRequests.Single());

@@ -28,8 +28,6 @@ namespace Android.OS
                 this.tag = tag;
             }
 
-            public bool IsHeld => count > 0;
-
             public void Acquire()
             {
                 lock (this)
