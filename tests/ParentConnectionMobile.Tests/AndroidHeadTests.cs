@@ -174,7 +174,7 @@ namespace ParentConnectionMobile.Tests
             adapter.OnLayout(null, new PrintAttributes(), new CancellationSignal(), layout, null);
             Assert.Equal(("Lunch menu", PrintContentType.Document), (layout.Info.Name, layout.Info.ContentType));
 
-            string path = Path.Combine(Directory.CreateTempSubdirectory("i11-").FullName, "print.pdf");
+            string path = Path.Combine(Directory.CreateTempSubdirectory("print-").FullName, "print.pdf");
             var write = new WriteResult();
             using (var destination = new ParcelFileDescriptor(path))
             {

@@ -19,18 +19,21 @@ namespace ParentConnectionMobile.Tests
     {
         protected WebApplication Server;
         protected string Root;
+        string p_files;
 
-        public async Task InitializeAsync()
+        public virtual async Task InitializeAsync()
         {
             (Server, Root) = await StandInServers.Servers.StartAsync();
+            p_files = Directory.CreateTempSubdirectory("app-files-").FullName;
             Environment.SetEnvironmentVariable("PARENTCONNECTION_API_URL", Root.TrimEnd('/'));
-            Environment.SetEnvironmentVariable("ANDROID_FILES_DIR", Directory.CreateTempSubdirectory("i6-").FullName);
+            Environment.SetEnvironmentVariable("ANDROID_FILES_DIR", p_files);
             Forms.Init(Android.App.Application.Context, null);
         }
 
-        public async Task DisposeAsync()
+        public virtual async Task DisposeAsync()
         {
             await Server.StopAsync();
+            Directory.Delete(p_files, true);
         }
 
         protected static Page Main => Application.Current?.MainPage;

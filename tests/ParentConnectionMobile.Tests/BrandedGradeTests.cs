@@ -15,27 +15,22 @@ namespace ParentConnectionMobile.Tests
     /// Job M9: a grades: page opened through Navigation over a navigation page, against the stand-in
     /// backend and portals, on the stand-in platform's main loop.
     /// </summary>
-    public class BrandedGradeTests : IAsyncLifetime
+    public class BrandedGradeTests : AppHarness
     {
-        Microsoft.AspNetCore.Builder.WebApplication server;
         readonly List<string> alerts = new List<string>();
         NavigationPage main;
 
-        public async Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            string root;
-            (server, root) = await StandInServers.Servers.StartAsync();
-            Environment.SetEnvironmentVariable("PARENTCONNECTION_API_URL", root);
-            Environment.SetEnvironmentVariable("ANDROID_FILES_DIR", Directory.CreateTempSubdirectory("i10-").FullName);
-            Forms.Init(Android.App.Application.Context, null);
+            await base.InitializeAsync();
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) => { alerts.Add(alert.Title + ": " + alert.Message); alert.SetResult(false); });
             Do(() => Application.Current = new Application { MainPage = main = new NavigationPage(new ContentPage()) });
         }
 
-        public async Task DisposeAsync()
+        public override async Task DisposeAsync()
         {
             MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
-            await server.StopAsync();
+            await base.DisposeAsync();
         }
 
         static void Do(Action action)
@@ -44,21 +39,15 @@ namespace ParentConnectionMobile.Tests
             Looper.MainLooper.RunPending();
         }
 
-        static void Until(Func<bool> condition) => Assert.True(Looper.MainLooper.RunUntil(condition, TimeSpan.FromSeconds(30)), "timed out");
-
         Page Top => main.CurrentPage;
 
         MobileUI.Context Open(string href)
         {
             Task<MobileUI.Context> task = null;
             Do(() => task = MobileUI.Navigation.NavigateAsync(new MobileUI.Context(null, null, Config.GetAPIClient(), "") { NavigationPage = main, Page = main }, href));
-            Until(() => task.IsCompleted);
+            Run(() => task.IsCompleted);
             return task.Result;
         }
-
-        static IEnumerable<Element> Tree(Element element) => new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Tree));
-
-        static T Find<T>(Element root, Func<T, bool> match) => Tree(root).OfType<T>().FirstOrDefault(match);
 
         static ListView List(Page page) => Find<ListView>(page, l => l.IsVisible);
 
@@ -79,7 +68,7 @@ namespace ParentConnectionMobile.Tests
         {
             LoginView view = Find<LoginView>(page, v => v.IsVisible);
             Button logIn = Find<Button>(view, b => b.Text == "Log In");
-            Until(() => logIn.IsEnabled);
+            Run(() => logIn.IsEnabled);
             Find<Entry>(view, e => !e.IsPassword).Text = user;
             Find<Entry>(view, e => e.IsPassword).Text = password;
             Do(() => logIn.SendClicked());
@@ -97,35 +86,35 @@ namespace ParentConnectionMobile.Tests
         {
             MobileUI.Context form = Open("form:Branded/Grades.xml");
             Do(() => ((Button)form.GetElementById("riverbend")).SendClicked());
-            Until(() => Top is BrandedGradePage p && Find<LoginView>(p, v => v.IsVisible) != null);
+            Run(() => Top is BrandedGradePage p && Find<LoginView>(p, v => v.IsVisible) != null);
             var page = (BrandedGradePage)Top;
             Assert.Equal("Riverbend ISD Grades", page.Title);
             Assert.Equal("#E87722", AppStyle.HighlightColor);
 
             Login(page, "pgray", "Aspen#78");
-            Until(() => Groups(page) == "Account: pgray: GRAY, EMMA, GRAY, LIAM");
+            Run(() => Groups(page) == "Account: pgray: GRAY, EMMA, GRAY, LIAM");
             Assert.Equal("Students", page.Title);
             Select(page, i => (i as StudentGroupItem)?.Name == "GRAY, LIAM");
-            Until(() => Top is StudentPage s && s.Title == "GRAY, LIAM");
+            Run(() => Top is StudentPage s && s.Title == "GRAY, LIAM");
             Assert.Contains(((StudentPage)Top).Children, c => c is GradePage);
             Do(() => main.PopAsync());
 
             Do(() => ((IMenuItemController)page.ToolbarItems.Single(t => t.Text == "Settings")).Activate());
-            Until(() => Top is BrandedGradeSettingsPage);
+            Run(() => Top is BrandedGradeSettingsPage);
             var settings = Top;
             Assert.Equal("Manage Account pgray; Add account", Rows(settings));
             Select(settings, i => ((ListViewItem)i)["Name"] == "Add account");
-            Until(() => Top is LoginPage);
+            Run(() => Top is LoginPage);
             Login(Top, "pking", "Willow#90");
-            Until(() => Top == settings && Rows(settings) == "Manage Account pgray; Manage Account pking; Add account");
-            Until(() => Groups(page) == "Account: pgray: GRAY, EMMA, GRAY, LIAM; Account: pking: KING, NOAH");
+            Run(() => Top == settings && Rows(settings) == "Manage Account pgray; Manage Account pking; Add account");
+            Run(() => Groups(page) == "Account: pgray: GRAY, EMMA, GRAY, LIAM; Account: pking: KING, NOAH");
 
             Select(settings, i => ((ListViewItem)i)["Value"] == "pking");
-            Until(() => Top is UserPage);
+            Run(() => Top is UserPage);
             Assert.Equal("Username pking; District Riverbend ISD; Account type Parent", Rows(Top));
             Do(() => Find<Button>(Top, b => b.Text == "Sign Out").SendClicked());
-            Until(() => Top == settings && Rows(settings) == "Manage Account pgray; Add account");
-            Until(() => Groups(page) == "Account: pgray: GRAY, EMMA, GRAY, LIAM");
+            Run(() => Top == settings && Rows(settings) == "Manage Account pgray; Add account");
+            Run(() => Groups(page) == "Account: pgray: GRAY, EMMA, GRAY, LIAM");
             Assert.Equal(new[] { "pgray" }, Saved());
             Assert.Empty(alerts);
         }
@@ -145,7 +134,7 @@ namespace ParentConnectionMobile.Tests
 
             Open("grades:Branding/101912?test=057905");
             var page = Assert.IsType<BrandedGradePage>(Top);
-            Until(() => Groups(page) == "Account: proe: Roe, Sam; Account: pgray: GRAY, EMMA, GRAY, LIAM");
+            Run(() => Groups(page) == "Account: proe: Roe, Sam; Account: pgray: GRAY, EMMA, GRAY, LIAM");
             Assert.Equal(new[] { "proe", "pgray" }, Saved());
             Assert.Empty(alerts);
         }

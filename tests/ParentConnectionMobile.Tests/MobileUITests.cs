@@ -16,20 +16,15 @@ namespace ParentConnectionMobile.Tests
     /// The app on the stand-in platform against the stand-in backend: hrefs are opened as App opens a
     /// notification's LaunchUrl, and the main loop is pumped until the pages are shown.
     /// </summary>
-    public abstract class PhoneTest : IAsyncLifetime
+    public abstract class PhoneTest : AppHarness
     {
         protected static readonly string Content = Path.Combine(AppContext.BaseDirectory, "content");
-        protected Microsoft.AspNetCore.Builder.WebApplication Server;
-        protected string Root;
         protected readonly List<string> Alerts = new List<string>();
         protected readonly Queue<string> Answers = new Queue<string>();
-        readonly string files = Path.Combine(Path.GetTempPath(), "i8-" + Guid.NewGuid().ToString("N"));
 
-        public async Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            (Server, Root) = await StandInServers.Servers.StartAsync();
-            Environment.SetEnvironmentVariable("PARENTCONNECTION_API_URL", Root);
-            Environment.SetEnvironmentVariable("ANDROID_FILES_DIR", files);
+            await base.InitializeAsync();
             Forms.PlatformRequests.Clear();
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) =>
             {
@@ -51,15 +46,14 @@ namespace ParentConnectionMobile.Tests
             var intent = new Android.Content.Intent(Android.App.Application.Context, typeof(head::ParentConnectionMobile.Android.splashscreen));
             intent.PutExtra("LaunchUrl", launchUrl);
             Android.App.Application.Context.StartActivity(intent);
-            Until(() => Application.Current != before && MainPage is NavigationPage);
+            Until(() => Application.Current != before && Main is NavigationPage);
         }
 
-        public async Task DisposeAsync()
+        public override async Task DisposeAsync()
         {
             MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
             MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
-            await Server.StopAsync();
-            if (Directory.Exists(files)) Directory.Delete(files, true);
+            await base.DisposeAsync();
         }
 
         protected static T Run<T>(Func<Task<T>> action)
@@ -72,13 +66,11 @@ namespace ParentConnectionMobile.Tests
 
         protected static void Until(Func<bool> condition) => Assert.True(Looper.MainLooper.RunUntil(condition, TimeSpan.FromSeconds(10)));
 
-        protected static Page MainPage => Application.Current.MainPage;
-
         /// <summary>Opens an href over the main page as App opens a notification's LaunchUrl.</summary>
-        protected static Context Open(string href) => Run(() => App.OpenUrlAsync(MainPage, href));
+        protected static Context Open(string href) => Run(() => App.OpenUrlAsync(Main, href));
 
-        protected static Page Top => MainPage.Navigation.ModalStack.LastOrDefault() is NavigationPage modal ? modal.CurrentPage
-            : MainPage is NavigationPage navigation ? navigation.CurrentPage : MainPage;
+        protected static Page Top => Main.Navigation.ModalStack.LastOrDefault() is NavigationPage modal ? modal.CurrentPage
+            : Main is NavigationPage navigation ? navigation.CurrentPage : Main;
 
         protected static View Shown => ((ContentPage)Top).Content;
 
@@ -110,7 +102,7 @@ namespace ParentConnectionMobile.Tests
             Assert.Equal(Color.FromHex("#336699"), greeting.TextColor);
             Assert.Equal(20, greeting.FontSize);
             Assert.Equal("Open Sans", greeting.FontFamily);
-            Assert.Equal(Color.FromHex("#336699"), ((NavigationPage)MainPage).BarBackgroundColor);
+            Assert.Equal(Color.FromHex("#336699"), ((NavigationPage)Main).BarBackgroundColor);
             Assert.Equal("Your name", ((Entry)home.GetElementById("name")).Placeholder);
             Assert.Equal("Calendar", Assert.Single(page.ToolbarItems).Text);
 
@@ -127,11 +119,11 @@ namespace ParentConnectionMobile.Tests
         {
             Context home = Open("form:Forms/Home.xml");
             Tap(home.GetElementById("settingsLink"));
-            Until(() => MainPage.Navigation.ModalStack.Count == 1 && Top is SettingsPage);
+            Until(() => Main.Navigation.ModalStack.Count == 1 && Top is SettingsPage);
             Tap(Top.ToolbarItems.Single(item => item.Text == "Close"));
-            Until(() => MainPage.Navigation.ModalStack.Count == 0);
+            Until(() => Main.Navigation.ModalStack.Count == 0);
             Tap(home.GetElementById("restartLink"));
-            Until(() => MainPage is ExtendedNavigationPage root && root.CurrentPage.Title == "About");
+            Until(() => Main is ExtendedNavigationPage root && root.CurrentPage.Title == "About");
         }
 
         [Fact]
@@ -141,9 +133,9 @@ namespace ParentConnectionMobile.Tests
             foreach (string close in new[] { "popModal", "closeModal" })
             {
                 Tap(home.GetElementById("detailsLink"));
-                Until(() => MainPage.Navigation.ModalStack.Count == 1 && Top.Title == "About");
+                Until(() => Main.Navigation.ModalStack.Count == 1 && Top.Title == "About");
                 Tap(home.ChildContext.GetElementById(close));
-                Until(() => MainPage.Navigation.ModalStack.Count == 0);
+                Until(() => Main.Navigation.ModalStack.Count == 0);
             }
             Tap(home.GetElementById("aboutLink"));
             Until(() => Top.Title == "About");
@@ -156,7 +148,7 @@ namespace ParentConnectionMobile.Tests
             Tap(deeper.GetElementById("back"));
             Until(() => Top == about.Page);
             Tap(about.GetElementById("top"));
-            Until(() => ((NavigationPage)MainPage).Navigation.NavigationStack.Count == 1);
+            Until(() => ((NavigationPage)Main).Navigation.NavigationStack.Count == 1);
         }
 
         [Fact]
@@ -174,7 +166,7 @@ namespace ParentConnectionMobile.Tests
                 System.Threading.Thread.Sleep(StandInServers.Servers.ContentMaxAge * 1000 + 300);
                 Open("form:Forms/About.xml");
                 Until(() => Top.Title == "About" && Xamarin.Forms.Platform.Android.Platform.GetRenderer(dynamic) == null);
-                Run(() => MainPage.Navigation.PopAsync());
+                Run(() => Main.Navigation.PopAsync());
                 Until(() => dynamic.Content is StackLayout layout && ((Label)layout.Children[0]).Text == "School closed for snow");
             }
             finally

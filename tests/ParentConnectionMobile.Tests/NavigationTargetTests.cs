@@ -31,7 +31,7 @@ namespace ParentConnectionMobile.Tests
             Assert.Equal(Root + "Images/icon.png", ((UriImageSource)((Image)first.Children[0]).Source).Uri.ToString());
             Tap(first.Children[1]);
             Until(() => Top.Title == "Home");
-            Run(() => MainPage.Navigation.PopAsync());
+            Run(() => Main.Navigation.PopAsync());
             Tap(((StackLayout)rows[1].Children[1]).Children[1]);
             Until(() => Top is WebBrowser web && ((UrlWebViewSource)((WebView)web.Content).Source).Url == "https://127.0.0.1/" && web.Title == "Web site");
         }
@@ -40,7 +40,7 @@ namespace ParentConnectionMobile.Tests
         public void NavOpensTheStacksPagesInOrder()
         {
             Context last = Open("nav:Stacks/Welcome.json");
-            Assert.Equal(new[] { "Home", "About" }, MainPage.Navigation.NavigationStack.Skip(1).Select(page => page.Title));
+            Assert.Equal(new[] { "Home", "About" }, Main.Navigation.NavigationStack.Skip(1).Select(page => page.Title));
             Assert.Same(Top, last.Page);
             Assert.Equal("Home", last.Parent.Page.Title);
         }
@@ -114,7 +114,7 @@ namespace ParentConnectionMobile.Tests
         [Fact]
         public void OrganizationCodeRefusesAnUnknownCodeAndOpensAKnownOnesDefaultPageAsRoot()
         {
-            Page start = MainPage;
+            Page start = Main;
             Open("districtcode:");
             var entry = (Entry)((StackLayout)Shown).Children[0];
             var go = ((StackLayout)Shown).Children[1];
@@ -122,11 +122,11 @@ namespace ParentConnectionMobile.Tests
             Tap(go);
             Until(() => Alerts.Count == 1);
             Assert.Equal("Organization: No organization has that code.", Alerts[0]);
-            Assert.Same(start, MainPage);
+            Assert.Same(start, Main);
             Assert.Null(UserPrefs.GetValue("OrganizationCode"));
             entry.Text = "NORTH";
             Tap(go);
-            Until(() => MainPage is ExtendedNavigationPage root && root.CurrentPage.Title == "North District");
+            Until(() => Main is ExtendedNavigationPage root && root.CurrentPage.Title == "North District");
             Assert.Equal("NORTH", UserPrefs.GetValue("OrganizationCode"));
         }
 
@@ -138,7 +138,7 @@ namespace ParentConnectionMobile.Tests
             var buttons = ((StackLayout)((ScrollView)Shown).Content).Children.Cast<Button>().ToList();
             Assert.Equal(new[] { "North District", "South District" }, buttons.Select(button => button.Text));
             Tap(buttons[1]);
-            Until(() => MainPage is ExtendedNavigationPage root && root.CurrentPage.Title == "South District");
+            Until(() => Main is ExtendedNavigationPage root && root.CurrentPage.Title == "South District");
             Assert.Equal("SOUTH", UserPrefs.GetValue("OrganizationCode"));
         }
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Telranix.Grades;
 using Telranix.Grades.txConnect;
 using Xunit;
+using static ParentConnectionMobile.Tests.PortalHarness;
 
 namespace ParentConnectionMobile.Tests
 {
@@ -28,21 +29,6 @@ namespace ParentConnectionMobile.Tests
         }
 
         static LoginCredentials TwoStudents(string root) => Credentials(root, "pgray", "Aspen#78");
-
-        static async Task WithPortal(Func<string, Task> test)
-        {
-            var (app, root) = await StandInServers.Servers.StartAsync();
-            try
-            {
-                await test(root);
-            }
-            finally
-            {
-                await app.StopAsync();
-            }
-        }
-
-        static string Day(int offset) => DateTime.Today.AddDays(offset).ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
         [Fact]
         public Task P1_StatusBeforeLoginIsEnabled() => WithPortal(async root =>
