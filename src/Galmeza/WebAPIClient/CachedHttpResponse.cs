@@ -47,8 +47,9 @@ namespace Galmeza.WebAPIClient
 			p_data = content ?? new byte[0];
 			CacheKey = GetCacheKey (response, p_data);
 			Exists = true;
-			CopyHeaders (response);
-			SetCacheTTLPeriod ();
+			ReadHeaders (response);
+			ReadCacheTTLPeriod ();
+			Save ();
 		}
 
 		private static string GetFileName (string cachePath, string language, Uri uri)
@@ -99,6 +100,12 @@ namespace Galmeza.WebAPIClient
 		/// </summary>
 		public void SetCacheTTLPeriod ()
 		{
+			ReadCacheTTLPeriod ();
+			Save ();
+		}
+
+		private void ReadCacheTTLPeriod ()
+		{
 			CacheControlHeaderValue cacheControl;
 			DateTimeOffset expires;
 			CacheControlHeaderValue.TryParse (GetResponseHeader ("Cache-Control"), out cacheControl);
@@ -111,7 +118,6 @@ namespace Galmeza.WebAPIClient
 			} else {
 				p_expiresUtc = DateTime.UtcNow + DefaultTTL;
 			}
-			Save ();
 		}
 
 		public void ClearHeaders ()
@@ -122,10 +128,15 @@ namespace Galmeza.WebAPIClient
 
 		public void CopyHeaders (HttpResponseMessage response)
 		{
+			ReadHeaders (response);
+			Save ();
+		}
+
+		private void ReadHeaders (HttpResponseMessage response)
+		{
 			foreach (var header in response.Headers.Concat (response.Content.Headers)) {
 				p_headers [header.Key] = String.Join (", ", header.Value);
 			}
-			Save ();
 		}
 
 		/// <summary>The header's value, or null when the response had none.</summary>
