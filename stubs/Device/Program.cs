@@ -1,5 +1,6 @@
 // Stand-in for the phone: starts the app's launcher activity, runs the main loop, prints the screen as text whenever
-// it changes (numbering what can be tapped or typed into) and takes commands on standard input.
+// it changes (numbering what can be tapped or typed into), prints each URI the app opens and text it copies, and takes
+// commands on standard input.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,9 +33,10 @@ Looper.MainLooper.RunUntil(() => phone.Quit, TimeSpan.FromDays(3650));
 
 class Phone
 {
-    const string Help = "commands: tap N, type N TEXT, pick N CHOICE, back, menu, push KEY=VALUE ..., notifications, open N, show, quit";
+    const string Help = "commands: tap N, type N TEXT, pick N CHOICE, back, menu, push [ACTION] KEY=VALUE ..., notifications, open N, show, quit";
     readonly List<Action<string>> targets = new List<Action<string>>();
     string last;
+    int requestsPrinted;
 
     public bool Quit { get; set; }
 
@@ -42,6 +44,14 @@ class Phone
 
     public void Print(bool always)
     {
+        lock (Forms.PlatformRequests)
+        {
+            foreach (string[] request in Forms.PlatformRequests.Skip(requestsPrinted).Select(r => r.Split(' ', 2)))
+            {
+                Console.WriteLine($"(phone {(request[0] == "Clipboard" ? "copies" : "opens")} {request[1]})");
+            }
+            requestsPrinted = Forms.PlatformRequests.Count;
+        }
         string screen = Screen();
         if (always || screen != last)
         {
@@ -77,8 +87,10 @@ class Phone
                 }
                 break;
             case "push":
-                var message = new Intent("com.google.android.c2dm.intent.RECEIVE");
-                foreach (string pair in line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1))
+                var pairs = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).ToList();
+                bool named = pairs.Count > 0 && !pairs[0].Contains('=');
+                var message = new Intent(named ? pairs[0] : "com.google.android.c2dm.intent.RECEIVE");
+                foreach (string pair in pairs.Skip(named ? 1 : 0))
                 {
                     message.PutExtra(pair.Split('=', 2)[0], pair.Contains('=') ? pair.Split('=', 2)[1] : "");
                 }
@@ -185,6 +197,10 @@ class Phone
                     s => picker.SelectedIndex = picker.Items.IndexOf(s));
             case Switch toggle:
                 return Target("switch " + (toggle.IsToggled ? "on" : "off"), _ => toggle.IsToggled = !toggle.IsToggled);
+            case WebView web:
+                return "web: " + (web.Source as UrlWebViewSource)?.Url;
+            case ListView list when list.IsPullToRefreshEnabled && ((IListViewController)list).RefreshAllowed:
+                return Target("(pull to refresh)", _ => ((IListViewController)list).SendRefreshing());
             case ActivityIndicator busy:
                 return busy.IsRunning ? "(loading...)" : null;
             case TabbedPage tabs:

@@ -120,14 +120,10 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A9_RegistrationStoresTheTokenAcrossStartsAndUnregistrationClearsIt()
+        public void A9_StartRegistersForPushStoringTheTokenAndUnregistrationClearsIt()
         {
             Launch();
-            Broadcast("com.google.android.c2dm.intent.REGISTRATION", "registration_id", "token-1");
-            Run(() => Config.NotificationToken == "token-1");
-
-            Launch();
-            Assert.Equal("token-1", Config.NotificationToken);
+            Run(() => !string.IsNullOrEmpty(Config.NotificationToken));
             Broadcast("com.google.android.c2dm.intent.REGISTRATION", "unregistered", "com.parentconnection.mobile");
             Run(() => Config.NotificationToken == null);
         }

@@ -29,9 +29,15 @@ namespace Android.Content
             }
         }
 
-        /// <summary>Hands the intent to the app's service it names or whose filter takes its action; none for another package.</summary>
+        /// <summary>Hands the intent to the app's service it names or whose filter takes its action, or to the push service
+        /// for its package; none for another package.</summary>
         public void StartService(Intent intent)
         {
+            if (intent.Package == PushService.Package)
+            {
+                PushService.Handle(this, intent);
+                return;
+            }
             Type type = intent.Component ?? (intent.Package == null ? AppTypes<ServiceAttribute>().FirstOrDefault(t => Takes(t, intent)) : null);
             if (type != null)
             {
