@@ -141,9 +141,11 @@ namespace ParentConnectionMobile
         {
             p_credentialsCollection = credentialsCollection;
             // Clears the groups and toolbar from earlier credentials so that accounts are not
-            // duplicated. Setting the list view to null makes InitListView rebind it.
+            // duplicated. The list view leaves the layout and InitListView builds a new one.
             p_studentGroups.Clear();
             ToolbarItems.Clear();
+            if (p_listView != null)
+                p_baseLayout.Children.Remove(p_listView);
             p_listView = null;
 
             if (credentialsCollection.Count > 0)
@@ -315,6 +317,7 @@ namespace ParentConnectionMobile
         /// </summary>
         void OnError(LoginCredentials credentials, Page page, GradeAPIManager gradeAPI, Exception ex)
         {
+            Content = new ErrorView(ex.Message, "Try Again", () => { RetryLoad(); return Task.CompletedTask; });
         }
 
         /// <summary>
@@ -322,6 +325,8 @@ namespace ParentConnectionMobile
         /// </summary>
         void RetryLoad()
         {
+            Content = p_baseLayout;
+            OnCredentialsChanged(p_credentialsCollection);
         }
 
         /// <summary>
@@ -330,13 +335,15 @@ namespace ParentConnectionMobile
         public void OnLoginFailed(LoginCredentials credentials, Page page, GradeAPIManager gradeAPI, Exception ex)
         {
             // Drops the rejected account from its parent collection and saves the change, so it is
-            // not tried again on the next launch.
+            // not tried again on the next launch. With no account left the login view shows.
             LoginCredentialsCollection credentialsCollection = credentials.Parent;
             int index = credentialsCollection.IndexOf(credentials.UserId);
             if (index > -1)
             {
                 credentialsCollection.RemoveAt(index);
                 AccountUtilities.SaveCredentials(credentialsCollection);
+                if (credentialsCollection.Count == 0)
+                    OnCredentialsChanged(credentialsCollection);
             }
         }
 

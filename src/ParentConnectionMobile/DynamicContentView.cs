@@ -39,6 +39,7 @@ namespace ParentConnectionMobile
         public async System.Threading.Tasks.Task SetContextAsync(Context context)
         {
             p_context = context;
+            contentLoaded = false;
             await LoadContentAsync(context, Source);
         }
 
@@ -48,6 +49,7 @@ namespace ParentConnectionMobile
 
             if (propertyName == SourceProperty.PropertyName)
             {
+                contentLoaded = false;
                 LoadContent(p_context, Source);
             }
         }
@@ -64,9 +66,9 @@ namespace ParentConnectionMobile
                 }
 #if !DEBUG
             }
-            catch
+            catch (Exception ex)
             {
-                
+                System.Console.WriteLine("Script Error: " + ex.Message);
             }
 #endif
         }
@@ -91,9 +93,9 @@ namespace ParentConnectionMobile
                     RunScript(p_context, OnContentLoadedScript, this, null);
 #if !DEBUG
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    System.Console.WriteLine("Error: " + ex.Message);
                 }
 #endif
             }

@@ -108,6 +108,7 @@ namespace ParentConnectionMobile
                 {
                     initialize = ((PagedCarouselLayout)this.Content).SelectedIndex;
                 }
+                this.p_gestureRecognizers.Clear();
                 PagedCarouselLayout carouselLayout = GetCarouselLayout(p_context, p_gridOptions, p_pageSize.Width, p_pageSize.Height);
                 carouselLayout.SelectedIndex = Math.Min(Math.Max(initialize, 0), carouselLayout.Children.Count - 1);
                 this.Content = carouselLayout;
@@ -239,7 +240,7 @@ namespace ParentConnectionMobile
             label.HorizontalTextAlignment = TextAlignment.Center;
             label.VerticalOptions = LayoutOptions.Start;
             // Tapping the label or the icon navigates the same way. Each needs its own recognizer.
-            // They are also kept in the page's list.
+            // They are also kept in the page's list, which holds the current layout's only.
             TapGestureRecognizer tapRecognizer = new TapGestureRecognizer();
             tapRecognizer.Tapped += async (s, e) =>
             {

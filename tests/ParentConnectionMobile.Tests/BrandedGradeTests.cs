@@ -138,5 +138,27 @@ namespace ParentConnectionMobile.Tests
             Assert.Equal(new[] { "proe", "pgray" }, Saved());
             Assert.Empty(alerts);
         }
+
+        [Fact]
+        public void AnOnlyRejectedAccountGivesTheLoginAndAnUnreachablePortalOffersToTryAgain()
+        {
+            var districts = new Districts();
+            districts.LoadDistrictsAsync(Config.GetAPIClient()).Wait();
+            District riverbend = districts.Single(d => d.Id == "101912");
+            Do(() => AccountUtilities.SaveCredentials(new LoginCredentialsCollection() { new LoginCredentials(riverbend, riverbend.Urls[0], "pking", "changed") }));
+
+            Open("grades:Branding/101912");
+            var page = (BrandedGradePage)Top;
+            Run(() => Find<LoginView>(page, v => v.IsVisible) != null);
+            Assert.Empty(Saved());
+            Login(page, "pgray", "Aspen#78");
+            Run(() => Groups(page) == "Account: pgray: GRAY, EMMA, GRAY, LIAM");
+
+            // The branding comes from the cache while the server, portal and all, is down.
+            Server.StopAsync().Wait();
+            Open("grades:Branding/101912");
+            Run(() => Top != page && ((ContentPage)Top).Content is ErrorView);
+            Assert.NotNull(Find<Button>(Top, b => b.Text == "Try Again"));
+        }
     }
 }

@@ -105,6 +105,9 @@ namespace ParentConnectionMobile.Tests
             Assert.Equal(Color.FromHex("#336699"), ((NavigationPage)Main).BarBackgroundColor);
             Assert.Equal("Your name", ((Entry)home.GetElementById("name")).Placeholder);
             Assert.Equal("Calendar", Assert.Single(page.ToolbarItems).Text);
+            object extra = home.CreateElement("Label", "extra");
+            home.CreateElement("Label", "Extra");
+            Assert.Same(extra, home.GetElementById("EXTRA"));
 
             Tap(home.GetElementById("stay"));
             Until(() => ((Label)home.GetElementById("scriptResult")).Text == "stayed Stay here");
@@ -162,8 +165,14 @@ namespace ParentConnectionMobile.Tests
                 Until(() => dynamic.Content is StackLayout layout && layout.Children.Count == 2 && ((ContentView)layout.Children[1]).Content is Label);
                 Assert.Equal("School opens on Monday", ((Label)((StackLayout)dynamic.Content).Children[0]).Text);
                 Assert.Equal("Sunny all week", ((Label)((ContentView)((StackLayout)dynamic.Content).Children[1]).Content).Text);
+                var weather = (DynamicContentView)((StackLayout)dynamic.Content).Children[1];
+                Looper.MainLooper.Post(() => weather.Source = "Views/News.xml");
+                Until(() => weather.Content is StackLayout);
                 File.WriteAllText(news, original.Replace("School opens on Monday", "School closed for snow"));
                 System.Threading.Thread.Sleep(StandInServers.Servers.ContentMaxAge * 1000 + 300);
+                Looper.MainLooper.Post(() => dynamic.Orientation = PageOrientation.Portrait);
+                Looper.MainLooper.RunUntil(() => false, TimeSpan.FromSeconds(1));
+                Assert.Equal("School opens on Monday", ((Label)((StackLayout)dynamic.Content).Children[0]).Text);
                 Open("form:Forms/About.xml");
                 Until(() => Top.Title == "About" && Xamarin.Forms.Platform.Android.Platform.GetRenderer(dynamic) == null);
                 Run(() => Main.Navigation.PopAsync());
@@ -193,6 +202,12 @@ namespace ParentConnectionMobile.Tests
                 Assert.Contains(": device page opened on Android", output.ToString());
                 Looper.MainLooper.RunUntil(() => false, TimeSpan.FromMilliseconds(100));
                 Assert.Equal("3", ((Label)page.GetElementById("ticks")).Text);
+                // A second watch replaces the first, so each of the two starts reports once.
+                Looper.MainLooper.Post(() => page.Scripting.ExecuteScript("var fixes = 0; function fix() { context.GetElementById('location').Text = String(++fixes); }"
+                    + " navigator.geolocation.watchPosition(fix, fix); navigator.geolocation.watchPosition(fix, fix);"));
+                Until(() => ((Label)page.GetElementById("location")).Text == "2");
+                Looper.MainLooper.RunUntil(() => false, TimeSpan.FromMilliseconds(300));
+                Assert.Equal("2", ((Label)page.GetElementById("location")).Text);
             }
             finally
             {

@@ -68,9 +68,11 @@ namespace ParentConnectionMobile.MobileUI {
 		/// <value>The page.</value>
 		public Page Page {
 			get { return p_page; }
-			// Each assignment adds another SizeChanged handler and never removes the old one, so
-			// reassigning the same page fires OnSizeChanged more than once per change.
+			// The handler moves from the old page to the new one, so OnSizeChanged fires once per change.
 			set {
+				if (p_page != null) {
+					p_page.SizeChanged -= OnSizeChanged;
+				}
 				p_page = value;
 
 				if (p_page != null) {

@@ -104,10 +104,12 @@ namespace ParentConnectionMobile.MobileUI
         {
             p_items.Add(element);
             var index = p_items.Count - 1;
-            // Hashtable.Add throws on a duplicate key. A second element with the same id (ignoring
-            // case), or a second element with no id, fails after it has already been added to
-            // p_items, leaving the list one entry longer than the table.
-            p_ids.Add(NormalizeId(element.Id), index);
+            // A later element with the same id (ignoring case), or a later one with no id, keeps
+            // its place in p_items; the id still finds the first.
+            if (!p_ids.ContainsKey(NormalizeId(element.Id)))
+            {
+                p_ids.Add(NormalizeId(element.Id), index);
+            }
         }
     }
 

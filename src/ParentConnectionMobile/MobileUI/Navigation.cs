@@ -325,8 +325,8 @@ namespace ParentConnectionMobile.MobileUI
             }
             catch (Exception ex)
             {
-                // context.Page throws if context is null; such a call returns no context.
-                ErrorReporting.ReportError(apiClient, "Navigation error", context.Page, ex);
+                // Without a context the error is reported with no page to show it on.
+                ErrorReporting.ReportError(apiClient, "Navigation error", context?.Page, ex);
             }
             return context;
         }

@@ -20,6 +20,12 @@ namespace ParentConnectionMobile.MobileUI
         Plugin.Geolocator.Abstractions.IGeolocator p_geolocator;
 
         /// <summary>
+        /// Handlers of the current watch, removed when the watch is cleared or replaced
+        /// </summary>
+        EventHandler<Plugin.Geolocator.Abstractions.PositionEventArgs> p_positionChanged;
+        EventHandler<Plugin.Geolocator.Abstractions.PositionErrorEventArgs> p_positionError;
+
+        /// <summary>
         /// Context for this geolocation request
         /// </summary>
         Context p_context;
@@ -78,13 +84,14 @@ namespace ParentConnectionMobile.MobileUI
         {
             if (geolocationAvailable())
             {
-                // Each call adds another pair of handlers and clearWatch never removes them, so
-                // calling watchPosition twice delivers every update twice.
-                p_geolocator.PositionChanged += (sender, e) =>
+                // A second call replaces the first call's handlers, so each update is delivered once.
+                p_geolocator.PositionChanged -= p_positionChanged;
+                p_geolocator.PositionError -= p_positionError;
+                p_geolocator.PositionChanged += p_positionChanged = (sender, e) =>
                 {
                     SendCallback(new NavigatorGeolocationPosition(e.Position), showPosition);
                 };
-                p_geolocator.PositionError += (sender, e) =>
+                p_geolocator.PositionError += p_positionError = (sender, e) =>
                 {
                     // Listening stops on the first error, so one plugin error ends the watch and
                     // the script gets a single POSITION_UNAVAILABLE (2) callback.
@@ -128,6 +135,8 @@ namespace ParentConnectionMobile.MobileUI
             {
                 try
                 {
+                    p_geolocator.PositionChanged -= p_positionChanged;
+                    p_geolocator.PositionError -= p_positionError;
                     p_geolocator.StopListeningAsync();
                 }
                 catch
