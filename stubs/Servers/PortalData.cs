@@ -97,6 +97,8 @@ namespace StandInServers
         /// <summary>The school a student logs in at (student logins only).</summary>
         public string School { get; set; }
         public List<string> Students { get; set; } = new();
+        /// <summary>txConnect: the grade page's show-blank-grades box is already checked (the portal keeps the choice).</summary>
+        public bool BlankGrades { get; set; }
     }
 
     public class PortalStudent

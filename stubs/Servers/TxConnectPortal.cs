@@ -87,6 +87,10 @@ namespace StandInServers
                 {
                     state["blank"] = form[BlankGrades] == "on" ? "1" : "0";
                 }
+                if (session.Account.BlankGrades)
+                {
+                    state.TryAdd("blank", "1");
+                }
                 var student = PortalData.Current.Student(session.StudentId);
                 string up = path.Contains('/') ? "../" : "";
                 string body;

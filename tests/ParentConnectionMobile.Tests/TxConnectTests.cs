@@ -99,6 +99,16 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
+        public Task GradeDetailsComeWhenBlankGradesAreAlreadyShown() => WithPortal(async root =>
+        {
+            var credentials = Credentials(root, "pking", "Willow#90");
+            var api = new txConnectAPI();
+            var grades = await api.GetGradesAsync(credentials, (await api.GetStudentsAsync(credentials))[0]);
+            var categories = await api.GetAssignmentGradesAsync(credentials, grades.Courses[0].Grades[6]);
+            Assert.Equal(new[] { "Budget Project 89", "Market Report " }, categories.Single().Assignments.Select(a => a.AssignmentName + " " + a.Grade));
+        });
+
+        [Fact]
         public Task P6_RecentAndUpcomingAssignmentsAreThoseDueAroundToday() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);

@@ -1546,7 +1546,7 @@ namespace Telranix.Grades.txConnect
                 // Blank grades are switched on before a grade link is clicked, because grade
                 // anchors depend on that view.
                 HtmlForm showBlankGradeForm = await GetShowBlankGradesFormAsync(gradeLink.GradeLinkPage);
-                var postBack = new AspNetHyperlink(showBlankGradeForm, gradeLink.GradeValue, gradeLink.Href);
+                var postBack = new AspNetHyperlink(showBlankGradeForm ?? gradeLink.GradeLinkPage.Form, gradeLink.GradeValue, gradeLink.Href);
                 HtmlForm clickAssignmentPageForm = postBack.GetForm();
                 // The assignment page cache key is built from period, course name and cycle short
                 // name, together with the portal's last-modified stamp.
