@@ -180,6 +180,20 @@ namespace ParentConnectionMobile.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "content", "Documents", "LunchMenu.pdf")), File.ReadAllBytes(path));
         }
 
+        [Fact]
+        public async Task A10_PdfAdapterTellsTheFrameworkWhenThePdfCannotBeFetched()
+        {
+            var adapter = new PdfPrintDocumentAdapter("Lunch menu", Root + "Documents/Missing.pdf");
+            string path = Path.Combine(Directory.CreateTempSubdirectory("print-").FullName, "print.pdf");
+            var write = new WriteResult();
+            using (var destination = new ParcelFileDescriptor(path))
+            {
+                adapter.OnWrite(new[] { PageRange.AllPages }, destination, new CancellationSignal(), write);
+                Assert.Contains("404", await write.Failed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            }
+            Assert.False(write.Pages.Task.IsCompleted);
+        }
+
         class LayoutResult : PrintDocumentAdapter.LayoutResultCallback
         {
             public PrintDocumentInfo Info;
@@ -194,7 +208,11 @@ namespace ParentConnectionMobile.Tests
         {
             public readonly TaskCompletionSource<PageRange[]> Pages = new TaskCompletionSource<PageRange[]>();
 
+            public readonly TaskCompletionSource<string> Failed = new TaskCompletionSource<string>();
+
             public override void OnWriteFinished(PageRange[] pages) => Pages.SetResult(pages);
+
+            public override void OnWriteFailed(string error) => Failed.SetResult(error);
         }
 
         [Fact]

@@ -45,6 +45,13 @@ namespace ParentConnectionMobile.Android
 		{
 			base.OnElementChanged(e);
 		
+            if (e.OldElement != null)
+            {
+                var oldPage = (ContentPage)e.OldElement;
+                oldPage.Disappearing -= OnDisappearing;
+                oldPage.Appearing -= OnAppearing;
+            }
+
             // The page must be a ContentPage, or this cast throws.
             if (e.NewElement != null) 
             {

@@ -50,7 +50,7 @@ namespace ParentConnectionMobile.Android
                 // take BarTextColor.
                 var tintColor = this.Element.BarTextColor.ToAndroid();
                 // If MainActivity is null or no toolbar matches the id, nothing is tinted.
-                var toolbar = AndroidWindow.MainActivity?.FindViewById<global::Android.Support.V7.Widget.Toolbar>(2131427542);
+                var toolbar = AndroidWindow.MainActivity?.FindViewById<global::Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
                 if (toolbar != null)
                 {
                     for (int i = 0; i < toolbar.ChildCount; i++)

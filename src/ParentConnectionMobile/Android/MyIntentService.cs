@@ -204,7 +204,7 @@ namespace ParentConnectionMobile.Android
                         .SetContentIntent(pendingIntent)
                         .SetContentTitle(title)
                         .SetContentText(msg)
-                        .SetSmallIcon(2130837834)
+                        .SetSmallIcon(Resource.Drawable.icon)
                         .SetAutoCancel(true);
 
             if (playSound)

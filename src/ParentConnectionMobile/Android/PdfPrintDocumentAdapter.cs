@@ -83,7 +83,8 @@ namespace ParentConnectionMobile.Android
             {
                 // The whole PDF is downloaded from pdfUrl on each write. The framework's call
                 // returns at this await, and the outcome arrives later through the callback.
-                using (Stream input = await new HttpClient().GetStreamAsync(pdfUrl))
+                using (var client = new HttpClient())
+                using (Stream input = await client.GetStreamAsync(pdfUrl))
                 using (var output = new FileOutputStream(destination.FileDescriptor))
                 {
                     // Copies 1 KB at a time until Read returns 0 at end of stream.
@@ -107,6 +108,7 @@ namespace ParentConnectionMobile.Android
             catch (Exception ex)
             {
                 System.Console.WriteLine(ex.Message);
+                callback.OnWriteFailed(ex.Message);
             }
         }
 

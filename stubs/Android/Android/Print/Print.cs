@@ -63,6 +63,10 @@ namespace Android.Print
             public virtual void OnWriteFinished(PageRange[] pages)
             {
             }
+
+            public virtual void OnWriteFailed(string error)
+            {
+            }
         }
     }
 }
