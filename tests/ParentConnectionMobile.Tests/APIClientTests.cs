@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Galmeza.WebAPIClient;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace ParentConnectionMobile.Tests
@@ -114,6 +117,29 @@ namespace ParentConnectionMobile.Tests
             }
             Assert.Matches("DebugOutput #1 .*: first message", output.ToString());
             Assert.Matches("DebugOutput #2 .*: second message", output.ToString());
+        }
+
+        [Fact]
+        public async Task PostedFormFileReachesTheServerAsAFile()
+        {
+            // The stand-in server plus an endpoint that answers with the fields and files it parsed.
+            var app = StandInServers.Servers.Build("http://127.0.0.1:0");
+            app.MapPost("/l1-upload", async (HttpRequest request) =>
+            {
+                var form = await request.ReadFormAsync();
+                return string.Join(",", form.Keys.Select(k => k + "=" + form[k]).Concat(form.Files.Select(f => f.Name + ":" + f.FileName)));
+            });
+            await app.StartAsync();
+            var upload = Path.Combine(cachePath, "my photo.txt");
+            Directory.CreateDirectory(cachePath);
+            File.WriteAllText(upload, "picture");
+            var data = new HttpFormData();
+            data.AddValue("Title", "My photo");
+            data.Add(new HttpFile("Upload", upload, "text/plain"));
+
+            var response = await Client(app.Urls.First() + "/").PostAsync("l1-upload", data);
+            await app.StopAsync();
+            Assert.Equal("Title=My photo,Upload:my photo.txt", response.ResponseString);
         }
     }
 }

@@ -104,14 +104,17 @@ namespace Galmeza.WebAPIClient
 			if (requestData != null) {
 				CachedHttpResponse response;
 				// The stream is disposed before Close so that a temp file behind it is no longer
-				// open when Close deletes it.
-				using (var stream = requestData.GetStream ()) {
-					var content = new StreamContent (stream);
-					//Content-Type
-					content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue (requestData.ContentType);
-					response = await RequestAsync (HttpMethod.Post, url, content);
+				// open when Close deletes it; Close runs even when the request fails.
+				try {
+					using (var stream = requestData.GetStream ()) {
+						var content = new StreamContent (stream);
+						//Content-Type (Parse keeps parameters such as the multipart boundary)
+						content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse (requestData.ContentType);
+						response = await RequestAsync (HttpMethod.Post, url, content);
+					}
+				} finally {
+					requestData.Close ();
 				}
-				requestData.Close ();
 				return response;
 			} else {
 				return await RequestAsync (HttpMethod.Post, url, null);

@@ -334,8 +334,9 @@ namespace Galmeza.WebAPIClient
 		/// <param name="boundary">Boundary.</param>
 		protected void MultipartWrite(Stream stream, string boundary)
 		{
-			// Disposing the writer also closes the stream it wraps.
-			using (var writer = new StreamWriter (stream)) {
+			// Disposing the writer also closes the stream it wraps. Multipart lines end in CRLF on
+			// every platform.
+			using (var writer = new StreamWriter (stream) { NewLine = "\r\n" }) {
 				foreach (BaseHttpFormItem fv in this) {
 					// Each part begins with "--" plus the boundary, and the body ends with "--"
 					// plus the boundary plus "--".
@@ -425,23 +426,18 @@ namespace Galmeza.WebAPIClient
 		{
 			//Content-Disposition: form-data; name="fff"; filename="fff"
 			writer.Write ("Content-Disposition: ");
-			// With no file name the disposition is "form-data".
-			if (String.IsNullOrEmpty (fileName)) {
-				writer.Write ("form-data");
-			} else {
-				writer.Write ("file");
-			}
-			writer.Write ("; ");
-			// Names are written without quotes and with a trailing ";".
+			// Every part of a multipart/form-data body, a file included, is "form-data".
+			writer.Write ("form-data");
+			// Names are quoted, so that spaces and ";" in them stay part of the name.
 			if (!String.IsNullOrEmpty (name)) {
-				writer.Write ("name=");
+				writer.Write ("; name=\"");
 				writer.Write (EncodeHeaderString (name));
-				writer.Write (";");
+				writer.Write ("\"");
 			}
 			if (!String.IsNullOrEmpty (fileName)) {
-				writer.Write ("filename=");
+				writer.Write ("; filename=\"");
 				writer.Write (EncodeHeaderString (fileName));
-				writer.Write (";");
+				writer.Write ("\"");
 			}
 			writer.WriteLine ("");
 			//Content-Type: text/plain
@@ -505,13 +501,15 @@ namespace Galmeza.WebAPIClient
 			StringBuilder sb = null;
 			for (int i = 0; i < input.Length; i++) {
 				char c = input [i];
-				// Only control characters other than tab, and DEL, are collected, each as "%xx"
-				// (0x0A gives "%0a"); printable characters are not added to the result.
-				if (((c < ' ') && (c != 9)) || (c == 127)) {
-					StringBuilderAppend (String.Format ("%{0:x2}", (int)c), ref sb);
+				// Control characters other than tab, DEL and the quote are written as "%xx" (0x0A
+				// gives "%0a"); the first one also takes the characters before it.
+				if (((c < ' ') && (c != 9)) || (c == 127) || (c == '"')) {
+					StringBuilderAppend ((sb == null ? input.Substring (0, i) : "") + String.Format ("%{0:x2}", (int)c), ref sb);
+				} else if (sb != null) {
+					sb.Append (c);
 				}
 			}
-			// An input with no control characters is returned unchanged.
+			// An input with nothing to escape is returned unchanged.
 			if (sb != null) {
 				return sb.ToString ();
 			} else {
