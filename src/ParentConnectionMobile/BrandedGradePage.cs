@@ -317,16 +317,16 @@ namespace ParentConnectionMobile
         /// </summary>
         void OnError(LoginCredentials credentials, Page page, GradeAPIManager gradeAPI, Exception ex)
         {
-            Content = new ErrorView(ex.Message, "Try Again", () => { RetryLoad(); return Task.CompletedTask; });
+            Content = new ErrorView(ex.Message, "Try Again", RetryLoad);
         }
 
         /// <summary>
         /// RetryLoad
         /// </summary>
-        void RetryLoad()
+        Task RetryLoad()
         {
             Content = p_baseLayout;
-            OnCredentialsChanged(p_credentialsCollection);
+            return InitCredentialsAsync(p_credentialsCollection);
         }
 
         /// <summary>

@@ -78,11 +78,11 @@ namespace ParentConnectionMobile.Tests
             Open("tel:5551234567");
             Until(() => Forms.PlatformRequests.Count == 5);
             Assert.Equal(new[] { "Clipboard a@example.org", "Clipboard (555) 123-4567" }, Forms.PlatformRequests.Skip(3));
+            Assert.Equal("Sheet: Copy phone number", Alerts.Last());
 
             // A tapped link that fails with no context to show it on still lets the next tap through.
             Run(() => MobileUI.Navigation.TapNavigateAsync(null, "tel:5551234567"));
             Assert.False(MobileUI.Navigation.Navigating);
-            Assert.Equal("Sheet: Copy phone number", Alerts.Last());
         }
 
         [Fact]

@@ -104,11 +104,12 @@ namespace ParentConnectionMobile.MobileUI
         {
             p_items.Add(element);
             var index = p_items.Count - 1;
+            var id = NormalizeId(element.Id);
             // A later element with the same id (ignoring case), or a later one with no id, keeps
             // its place in p_items; the id still finds the first.
-            if (!p_ids.ContainsKey(NormalizeId(element.Id)))
+            if (!p_ids.ContainsKey(id))
             {
-                p_ids.Add(NormalizeId(element.Id), index);
+                p_ids.Add(id, index);
             }
         }
     }
