@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ParentConnectionMobile.Tests
 {
-    /// <summary>Job L1: the app's web API client against the stand-in backend.</summary>
+    /// <summary>The app's web API client against the stand-in backend.</summary>
     public class APIClientTests : IDisposable
     {
         static readonly string Content = Path.Combine(AppContext.BaseDirectory, "content");

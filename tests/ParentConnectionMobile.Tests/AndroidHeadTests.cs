@@ -22,7 +22,7 @@ using Toolbar = Android.Support.V7.Widget.Toolbar;
 
 namespace ParentConnectionMobile.Tests
 {
-    /// <summary>Jobs A1 (from the launcher) and A8–A11: the Android head run on the platform stand-in, as the phone runs it.</summary>
+    /// <summary>The Android head run on the platform stand-in, as the phone runs it.</summary>
     public class AndroidHeadTests : AppHarness
     {
         static NotificationManager Notifications => (NotificationManager)AApplication.Context.GetSystemService(Context.NotificationService);
@@ -50,7 +50,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A1_LauncherStartsTheAppOnTheLoginPageThenGradesAfterLogin()
+        public void LauncherStartsTheAppOnTheLoginPageThenGradesAfterLogin()
         {
             MainActivity activity = Launch();
             Assert.DoesNotContain(Activity.Running, a => a is splashscreen);
@@ -64,7 +64,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A8_BackAtARootSendsTheAppToTheBackgroundElsewherePops()
+        public void BackAtARootSendsTheAppToTheBackgroundElsewherePops()
         {
             MainActivity activity = Launch();
             var navigation = (NavigationPage)Main;
@@ -81,7 +81,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A8_PushedPageWithoutBackButtonCountsAsARoot()
+        public void PushedPageWithoutBackButtonCountsAsARoot()
         {
             MainActivity activity = Launch();
             var navigation = (NavigationPage)Main;
@@ -95,7 +95,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A8_BackPopsTheDetailClosesAnOpenMenuAndLeavesAtTheDetailRoot()
+        public void BackPopsTheDetailClosesAnOpenMenuAndLeavesAtTheDetailRoot()
         {
             MainActivity activity = Launch();
             Login("Lakeview ISD", "Parent", "proe", "Cedar#34");
@@ -120,7 +120,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A9_StartRegistersForPushStoringTheTokenAndUnregistrationClearsIt()
+        public void StartRegistersForPushStoringTheTokenAndUnregistrationClearsIt()
         {
             Launch();
             Run(() => !string.IsNullOrEmpty(Config.NotificationToken));
@@ -129,7 +129,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A9_PushPostsANotificationWhoseIntentOpensTheAppOnItsPage()
+        public void PushPostsANotificationWhoseIntentOpensTheAppOnItsPage()
         {
             Launch();
             Notifications.Cancel(0);
@@ -145,7 +145,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A9_LaunchUrlOpensAsAModalOverAPageWithoutStack()
+        public void LaunchUrlOpensAsAModalOverAPageWithoutStack()
         {
             Launch();
             Login("Lakeview ISD", "Parent", "proe", "Cedar#34");
@@ -158,7 +158,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public async Task A10_PdfAdapterWritesTheBackendsPdfAsThePrintFrameworkCallsIt()
+        public async Task PdfAdapterWritesTheBackendsPdfAsThePrintFrameworkCallsIt()
         {
             var adapter = new PdfPrintDocumentAdapter("Lunch menu", Root + "Documents/LunchMenu.pdf");
             var layout = new LayoutResult();
@@ -181,7 +181,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public async Task A10_PdfAdapterTellsTheFrameworkWhenThePdfCannotBeFetched()
+        public async Task PdfAdapterTellsTheFrameworkWhenThePdfCannotBeFetched()
         {
             var adapter = new PdfPrintDocumentAdapter("Lunch menu", Root + "Documents/Missing.pdf");
             string path = Path.Combine(Directory.CreateTempSubdirectory("print-").FullName, "print.pdf");
@@ -216,7 +216,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A11_RenderersLockOrientationSetTheIconFontClickSegmentsTintAndDraw()
+        public void RenderersLockOrientationSetTheIconFontClickSegmentsTintAndDraw()
         {
             MainActivity activity = Launch();
             var icon = new FontAwesomeIcon { Text = "\uf015" };

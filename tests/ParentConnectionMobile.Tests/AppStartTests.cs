@@ -113,11 +113,11 @@ namespace ParentConnectionMobile.Tests
         }
     }
 
-    /// <summary>Jobs A1–A4: start, login, saved accounts, the student menu.</summary>
+    /// <summary>Start, login, saved accounts, the student menu.</summary>
     public class AppStartTests : AppHarness
     {
         [Fact]
-        public void A1_FirstStartShowsLoginWithTheBackendsDistricts()
+        public void FirstStartShowsLoginWithTheBackendsDistricts()
         {
             Page page = Start();
             Assert.IsType<LogoNavigationPage>(page);
@@ -129,7 +129,7 @@ namespace ParentConnectionMobile.Tests
         [InlineData("Lakeview ISD", "Parent", "pdoe", "Maple#12", null, "Doe, John|Doe, Jane")]
         [InlineData("Lakeview ISD", "Student", "100003", "Birch#56", "Lakeview High School", "Roe, Sam")]
         [InlineData("Riverbend ISD", "Parent", "pgray", "Aspen#78", null, "GRAY, EMMA|GRAY, LIAM")]
-        public void A2_LoginShowsTheAccountsStudentsAndANextStartOpensThem(string district, string type, string user, string password, string school, string students)
+        public void LoginShowsTheAccountsStudentsAndANextStartOpensThem(string district, string type, string user, string password, string school, string students)
         {
             Start();
             Login(district, type, user, password, school);
@@ -139,7 +139,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A2_WrongPasswordShowsThePortalsMessageAndSavesNothing()
+        public void WrongPasswordShowsThePortalsMessageAndSavesNothing()
         {
             Start();
             Login("Lakeview ISD", "Parent", "pdoe", "wrong");
@@ -148,7 +148,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A3_RejectedSavedAccountIsRemovedAndTheNextTried()
+        public void RejectedSavedAccountIsRemovedAndTheNextTried()
         {
             Start();
             Login("Lakeview ISD", "Parent", "proe", "Cedar#34");
@@ -171,7 +171,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A3_EveryAccountRejectedShowsLogin()
+        public void EveryAccountRejectedShowsLogin()
         {
             Start();
             Login("Lakeview ISD", "Parent", "proe", "Cedar#34");
@@ -186,7 +186,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void A4_MenuSwitchesStudentsAndAccounts()
+        public void MenuSwitchesStudentsAndAccounts()
         {
             Start();
             Login("Lakeview ISD", "Parent", "pdoe", "Maple#12");

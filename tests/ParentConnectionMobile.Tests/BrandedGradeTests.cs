@@ -12,7 +12,7 @@ using Xunit;
 namespace ParentConnectionMobile.Tests
 {
     /// <summary>
-    /// Job M9: a grades: page opened through Navigation over a navigation page, against the stand-in
+    /// A grades: page opened through Navigation over a navigation page, against the stand-in
     /// backend and portals, on the stand-in platform's main loop.
     /// </summary>
     public class BrandedGradeTests : AppHarness
@@ -82,7 +82,7 @@ namespace ParentConnectionMobile.Tests
         }
 
         [Fact]
-        public void M9_BrandedPageLogsInOpensStudentsAndManagesAccounts()
+        public void BrandedPageLogsInOpensStudentsAndManagesAccounts()
         {
             MobileUI.Context form = Open("form:Branded/Grades.xml");
             Do(() => ((Button)form.GetElementById("riverbend")).SendClicked());

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ParentConnectionMobile.Tests
 {
-    /// <summary>Jobs A5–A7: grades by cycle with assignment details, recent and upcoming assignments, attendance.</summary>
+    /// <summary>Grades by cycle with assignment details, recent and upcoming assignments, attendance.</summary>
     public class GradeScreenTests : AppHarness
     {
         StudentPage LoginTo(string district, string user, string password)
@@ -36,7 +36,7 @@ namespace ParentConnectionMobile.Tests
         [Theory]
         [InlineData("Lakeview ISD", "pdoe", "Maple#12", "Algebra I 88|English I 85|Biology 98", "Algebra I", "Daily Work|Factoring Practice 90|Quadratics Worksheet 0|Graphing Parabolas")]
         [InlineData("Riverbend ISD", "pgray", "Aspen#78", "Geometry 91|Spanish Ii 90", "Geometry", "Daily Work|Proofs Practice 90|Circles Worksheet")]
-        public void A5_GradesByCycleRefreshAndAssignmentDetails(string district, string user, string password, string grades, string course, string details)
+        public void GradesByCycleRefreshAndAssignmentDetails(string district, string user, string password, string grades, string course, string details)
         {
             GradePage page = Tab<GradePage>(LoginTo(district, user, password));
             Run(() => page.Content is PagedCarouselLayout);
@@ -68,7 +68,7 @@ namespace ParentConnectionMobile.Tests
         [Theory]
         [InlineData("Lakeview ISD", "pdoe", "Maple#12", "Reading Log", "Genetics Lab")]
         [InlineData("Riverbend ISD", "pgray", "Aspen#78", "Triangles Test", "Circles Worksheet")]
-        public void A6_RecentAndUpcomingAssignmentsByDueDate(string district, string user, string password, string recent, string upcoming)
+        public void RecentAndUpcomingAssignmentsByDueDate(string district, string user, string password, string recent, string upcoming)
         {
             StudentPage student = LoginTo(district, user, password);
             AssignmentsPage page = Tab<AssignmentsPage>(student);
@@ -89,7 +89,7 @@ namespace ParentConnectionMobile.Tests
         [Theory]
         [InlineData("Lakeview ISD", "pdoe", "Maple#12", -6, "Tardy", -40, "Absent - Excused")]
         [InlineData("Riverbend ISD", "pgray", "Aspen#78", -2, "Tardy", -8, "Absent - Excused")]
-        public void A7_AttendanceEventsGroupedByDate(string district, string user, string password, int day1, string reason1, int day2, string reason2)
+        public void AttendanceEventsGroupedByDate(string district, string user, string password, int day1, string reason1, int day2, string reason2)
         {
             AttendancePage page = Tab<AttendancePage>(LoginTo(district, user, password));
             List<ListGroup> groups = Groups(() => page.Content);

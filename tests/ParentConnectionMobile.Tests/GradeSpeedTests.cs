@@ -11,7 +11,7 @@ using static ParentConnectionMobile.Tests.PortalHarness;
 namespace ParentConnectionMobile.Tests
 {
     /// <summary>
-    /// Jobs P1–P8 through GradeSpeedAPI against the stand-in GradeSpeed portal (data/portals.json).
+    /// The portal API through GradeSpeedAPI against the stand-in GradeSpeed portal (data/portals.json).
     /// </summary>
     public class GradeSpeedTests
     {
@@ -32,7 +32,7 @@ namespace ParentConnectionMobile.Tests
         static LoginCredentials TwoStudents(string root) => Credentials(root, LoginTypes.Parent, "pdoe", "Maple#12");
 
         [Fact]
-        public Task P1_StatusBeforeLoginListsTheSchoolsAndUsernameTitle() => WithPortal(async root =>
+        public Task StatusBeforeLoginListsTheSchoolsAndUsernameTitle() => WithPortal(async root =>
         {
             var student = Credentials(root, LoginTypes.Student, "", "");
             var status = await new GradeSpeedAPI().GetLoginStatusAsync(student.District, student.DistrictUrl);
@@ -50,7 +50,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P2_ParentAndStudentLogInAndAWrongPasswordFails() => WithPortal(async root =>
+        public Task ParentAndStudentLogInAndAWrongPasswordFails() => WithPortal(async root =>
         {
             Assert.True(await new GradeSpeedAPI().LoginAsync(TwoStudents(root)));
             Assert.True(await new GradeSpeedAPI().LoginAsync(Credentials(root, LoginTypes.Student, "100003", "Birch#56", "101")));
@@ -59,7 +59,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P3_TwoStudentAccountListsBothAndEachHasItsOwnGrades() => WithPortal(async root =>
+        public Task TwoStudentAccountListsBothAndEachHasItsOwnGrades() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new GradeSpeedAPI();
@@ -80,7 +80,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P4_GradesGiveCoursesByCyclesWithExamsAndSemesterAverages() => WithPortal(async root =>
+        public Task GradesGiveCoursesByCyclesWithExamsAndSemesterAverages() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new GradeSpeedAPI();
@@ -100,7 +100,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P5_GradeDetailsGiveCategoriesWeightsAssignmentsAndAverages() => WithPortal(async root =>
+        public Task GradeDetailsGiveCategoriesWeightsAssignmentsAndAverages() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new GradeSpeedAPI();
@@ -116,7 +116,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P6_RecentAndUpcomingAssignmentsAreThoseDueAroundToday() => WithPortal(async root =>
+        public Task RecentAndUpcomingAssignmentsAreThoseDueAroundToday() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new GradeSpeedAPI();
@@ -136,7 +136,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P7_AttendanceGivesEventsWithDatesPeriodsAndDescriptions() => WithPortal(async root =>
+        public Task AttendanceGivesEventsWithDatesPeriodsAndDescriptions() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new GradeSpeedAPI();
@@ -146,7 +146,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P8_SignOutEndsTheSessionAndDropsTheCookies() => WithPortal(async root =>
+        public Task SignOutEndsTheSessionAndDropsTheCookies() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new Api();

@@ -11,7 +11,7 @@ using static ParentConnectionMobile.Tests.PortalHarness;
 namespace ParentConnectionMobile.Tests
 {
     /// <summary>
-    /// Jobs P1–P8 through txConnectAPI against the stand-in txConnect portal (data/portals.json).
+    /// The portal API through txConnectAPI against the stand-in txConnect portal (data/portals.json).
     /// </summary>
     public class TxConnectTests
     {
@@ -31,7 +31,7 @@ namespace ParentConnectionMobile.Tests
         static LoginCredentials TwoStudents(string root) => Credentials(root, "pgray", "Aspen#78");
 
         [Fact]
-        public Task P1_StatusBeforeLoginIsEnabled() => WithPortal(async root =>
+        public Task StatusBeforeLoginIsEnabled() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var status = await new txConnectAPI().GetLoginStatusAsync(credentials.District, credentials.DistrictUrl);
@@ -42,7 +42,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P2_ParentLogsInAndAWrongPasswordFails() => WithPortal(async root =>
+        public Task ParentLogsInAndAWrongPasswordFails() => WithPortal(async root =>
         {
             Assert.True(await new txConnectAPI().LoginAsync(TwoStudents(root)));
             await Assert.ThrowsAsync<LoginFailedException>(() => new txConnectAPI().LoginAsync(Credentials(root, "pgray", "wrong")));
@@ -50,7 +50,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P3_TwoStudentAccountListsBothAndEachHasItsOwnGrades() => WithPortal(async root =>
+        public Task TwoStudentAccountListsBothAndEachHasItsOwnGrades() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new txConnectAPI();
@@ -72,7 +72,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P4_GradesGiveCyclesOfBothSemestersWithExamsAndAverages() => WithPortal(async root =>
+        public Task GradesGiveCyclesOfBothSemestersWithExamsAndAverages() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new txConnectAPI();
@@ -86,7 +86,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P5_GradeDetailsShowCategoriesWithBlankGradesShown() => WithPortal(async root =>
+        public Task GradeDetailsShowCategoriesWithBlankGradesShown() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new txConnectAPI();
@@ -109,7 +109,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P6_RecentAndUpcomingAssignmentsAreThoseDueAroundToday() => WithPortal(async root =>
+        public Task RecentAndUpcomingAssignmentsAreThoseDueAroundToday() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new txConnectAPI();
@@ -122,7 +122,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P7_AttendanceComesFromTheGridOrElseFromTheCalendar() => WithPortal(async root =>
+        public Task AttendanceComesFromTheGridOrElseFromTheCalendar() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new txConnectAPI();
@@ -137,7 +137,7 @@ namespace ParentConnectionMobile.Tests
         });
 
         [Fact]
-        public Task P8_SignOutEndsTheSessionAndDropsTheCookies() => WithPortal(async root =>
+        public Task SignOutEndsTheSessionAndDropsTheCookies() => WithPortal(async root =>
         {
             var credentials = TwoStudents(root);
             var api = new Api();
