@@ -268,12 +268,12 @@ namespace Telranix.Grades.GradeSpeed
             // The script's variable name is taken from the text between ";\r\n" and " = '';\r\n",
             // the line that sets the variable to empty. If that line is absent, the section
             // decodes to an empty string and the block is dropped from the page.
-            string stringInBetween = StringUtilities.GetStringInBetween(0, s, ";\r\n", " = '';\r\n", true);
-            if (!string.IsNullOrEmpty(stringInBetween))
+            string variableName = StringUtilities.GetStringInBetween(0, s, ";\r\n", " = '';\r\n", true);
+            if (!string.IsNullOrEmpty(variableName))
             {
                 // Each later line appends one piece to the variable, in the form "name = name +
                 // '...';\r\n". Joining the pieces in page order gives the whole Base-64 text.
-                string divider = stringInBetween + " = " + stringInBetween + " + '";
+                string divider = variableName + " = " + variableName + " + '";
                 List<string> stringsInBetween = StringUtilities.GetStringsInBetween
                     (s, divider, "';\r\n", true);
                 StringBuilder encodedHtml = new StringBuilder();
@@ -677,14 +677,14 @@ namespace Telranix.Grades.GradeSpeed
                     if (body.Count > 0)
                     {
                         //Loop through main nodes in body
-                        foreach (HtmlNode node1 in body[0].ChildNodes)
+                        foreach (HtmlNode node in body[0].ChildNodes)
                         {
-                            string tag1 = node1.Name.ToLower();
-                            switch (tag1)
+                            string tag = node.Name.ToLower();
+                            switch (tag)
                             {
                                 //Beginning of each class
                                 case "h3":
-                                    if (node1.HasCssClass("ClassName"))
+                                    if (node.HasCssClass("ClassName"))
                                     {
                                         valid = true;
                                     }
@@ -692,10 +692,10 @@ namespace Telranix.Grades.GradeSpeed
 
                                 //Category name with an optional weight
                                 case "span":
-                                    if (valid && node1.HasCssClass("CategoryName"))
+                                    if (valid && node.HasCssClass("CategoryName"))
                                     {
                                         categoryGrade = new AssignmentCategory();
-                                        string categoryText = node1.DecodedInnerText();
+                                        string categoryText = node.DecodedInnerText();
                                         string searchText = " - ";
                                         // The weight follows the last " - ". Example: "Homework -
                                         // 30%" gives name "Homework" and weight "30%". Text with
@@ -721,7 +721,7 @@ namespace Telranix.Grades.GradeSpeed
                                         categories.Add(categoryGrade);
                                     }
                                     //Spacer resets the category
-                                    else if (node1.HasCssClass("spacer"))
+                                    else if (node.HasCssClass("spacer"))
                                     {
                                         categoryGrade = null;
                                     }
@@ -731,9 +731,9 @@ namespace Telranix.Grades.GradeSpeed
                                 case "table":
                                     // Rows are added only when a category is open, because the
                                     // assignments need a category to hold them.
-                                    if (valid && node1.HasCssClass("DataTable") && categoryGrade != null)
+                                    if (valid && node.HasCssClass("DataTable") && categoryGrade != null)
                                     {
-                                        var rows = node1.Find("tr");
+                                        var rows = node.Find("tr");
                                         for (int i = 0; i < rows.Count; i++)
                                         {
                                             var row = rows[i];
@@ -979,14 +979,14 @@ namespace Telranix.Grades.GradeSpeed
         /// </summary>
         /// <param name="page">Page</param>
         /// <param name="htmlNode">Cell node</param>
-        /// <param name="gradeCellType">Cell definition</param>
+        /// <param name="cellDefinition">Cell definition</param>
         /// <param name="grades">Grades</param>
         /// <param name="course">Course</param>
         /// <param name="cycle">Cycle</param>
-        private void AddGrade(Html page, HtmlNode htmlNode, GradeCellDefinition gradeCellType,
+        private void AddGrade(Html page, HtmlNode htmlNode, GradeCellDefinition cellDefinition,
                     Grades grades, Course course, Cycle cycle)
         {
-            if (gradeCellType != null)
+            if (cellDefinition != null)
             {
                 string gradeValue = "";
                 string externalId = "";
@@ -1092,7 +1092,7 @@ namespace Telranix.Grades.GradeSpeed
             HtmlNodes bodies = page.Find("td.AssignmentDetail");
             foreach (HtmlNode bodyNode in bodies)
             {
-                string fontTag = null;
+                string heading = null;
                 Assignment assignment = new Assignment();
                 assignments.Add(assignment);
                 List<HtmlNode> comments = new List<HtmlNode>();
@@ -1106,24 +1106,24 @@ namespace Telranix.Grades.GradeSpeed
                                 // The first bold element is the heading, "N. Name - Due date",
                                 // with " - Debido" as the Spanish form. The due label is
                                 // everything after the last separator. An empty first bold leaves
-                                // the fontTag as "" and skips the rest of the node.
-                                if (fontTag == null)
+                                // the heading as "" and skips the rest of the node.
+                                if (heading == null)
                                 {
-                                    fontTag = node.DecodedInnerText();
-                                    if (string.IsNullOrEmpty(fontTag))
+                                    heading = node.DecodedInnerText();
+                                    if (string.IsNullOrEmpty(heading))
                                     {
                                         continue;
                                     }
                                     string idSeparator = " - Due ";
-                                    int index = fontTag.LastIndexOf(idSeparator, StringComparison.Ordinal);
+                                    int index = heading.LastIndexOf(idSeparator, StringComparison.Ordinal);
                                     if (index == -1)
                                     {
                                         idSeparator = " - Debido";
-                                        index = fontTag.LastIndexOf(idSeparator, StringComparison.Ordinal);
+                                        index = heading.LastIndexOf(idSeparator, StringComparison.Ordinal);
                                     }
                                     if (index > -1)
                                     {
-                                        string leftText = fontTag.Substring(0, index);
+                                        string leftText = heading.Substring(0, index);
                                         int numberIndex = leftText.IndexOf(". ", StringComparison.Ordinal);
                                         if (numberIndex > -1)
                                         {
@@ -1139,26 +1139,26 @@ namespace Telranix.Grades.GradeSpeed
                                         {
                                             assignment.Name = leftText;
                                         }
-                                        assignment.DueDateLabel = fontTag.Substring(index + idSeparator.Length);
+                                        assignment.DueDateLabel = heading.Substring(index + idSeparator.Length);
                                     }
                                 }
                                 else
                                 {
-                                    string categoryName = node.DecodedInnerText();
+                                    string gradeLine = node.DecodedInnerText();
                                     // Later bold elements count only when they are a grade line;
                                     // the grade is the text after the last ": ", and the Dropped
                                     // and Missing flags come from markers in either language.
-                                    if (!string.IsNullOrEmpty(categoryName) && (categoryName.StartsWith("Grade Received", StringComparison.Ordinal) || categoryName.StartsWith("Calificación recibida", StringComparison.Ordinal)))
+                                    if (!string.IsNullOrEmpty(gradeLine) && (gradeLine.StartsWith("Grade Received", StringComparison.Ordinal) || gradeLine.StartsWith("Calificación recibida", StringComparison.Ordinal)))
                                     {
-                                        int index = categoryName.LastIndexOf(": ", StringComparison.Ordinal);
+                                        int index = gradeLine.LastIndexOf(": ", StringComparison.Ordinal);
                                         if (index > -1)
                                         {
-                                            assignment.GradeReceived = categoryName.Substring(index + 2);
-                                            if (categoryName.Contains("(Dropped)") || categoryName.Contains("(Excluido)"))
+                                            assignment.GradeReceived = gradeLine.Substring(index + 2);
+                                            if (gradeLine.Contains("(Dropped)") || gradeLine.Contains("(Excluido)"))
                                             {
                                                 assignment.Dropped = true;
                                             }
-                                            if (categoryName.Contains("(Missing)") || categoryName.Contains("(Falta)"))
+                                            if (gradeLine.Contains("(Missing)") || gradeLine.Contains("(Falta)"))
                                             {
                                                 assignment.Missing = true;
                                             }
