@@ -95,8 +95,7 @@ namespace Galmeza.WebAPIClient
 
 		public async Task<CachedHttpResponse> GetAsync(string url)
 		{
-			CachedHttpResponse response = await RequestAsync (HttpMethod.Get, url, null);
-			return response;
+			return await RequestAsync (HttpMethod.Get, url, null);
 		}
 
 		public async Task<CachedHttpResponse> PostAsync(string url, IHttpRequestData requestData)
@@ -176,9 +175,8 @@ namespace Galmeza.WebAPIClient
 				}
 			} else {
 				if (IsNetworkReachable ()) {
-					var request = authenticatedRequest;
 					var response = await RequestNoCache (authenticatedRequest, new TimeSpan (0,0,30));
-					return await CacheResponseAsync (request, response);
+					return await CacheResponseAsync (authenticatedRequest, response);
 				} else {
 					// Only reached when nothing is cached and the network is reported down.
 					throw new APIClientConnectionException("Cannot connect to the internet.  Please check your network connection and try again later.");
@@ -221,8 +219,7 @@ namespace Galmeza.WebAPIClient
 			foreach (var kvp in requestHeaders) {
 				request.Headers.Add (kvp.Key, kvp.Value);
 			}
-			var response = await RequestNoCache (request, timeout);
-			return response;
+			return await RequestNoCache (request, timeout);
 		}
 
 		private async Task<HttpResponseMessage> RequestNoCache(HttpRequestMessage request, TimeSpan timeout)
@@ -246,7 +243,7 @@ namespace Galmeza.WebAPIClient
 			postData.AddValue ("DateTimeUtc", DateTime.UtcNow.ToString ());
 			postData.AddValue ("MessageOrder", p_messageCount.ToString ());
 			postData.AddValue ("Message", message);
-			var response = await PostAsync ("DebugOutput", postData);
+			await PostAsync ("DebugOutput", postData);
 		}
 
 		public string RelativeUrl(string relativeUrl)

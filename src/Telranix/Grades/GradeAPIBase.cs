@@ -57,13 +57,13 @@ namespace Telranix.Grades
             var students = await GetStudentsAsync(credentials);
             foreach (Student student in students)
             {
-                var attendanceEvents = await GetAttendanceEventsAsync(credentials, student);
+                await GetAttendanceEventsAsync(credentials, student);
                 var grades = await GetGradesAsync(credentials, student);
                 foreach (Cycle cycle in grades.Cycles)
                 {
                     foreach (CycleGrade cycleGrade in cycle.Grades)
                     {
-                        var assignmentCategories = await GetAssignmentGradesAsync(credentials, cycleGrade);
+                        await GetAssignmentGradesAsync(credentials, cycleGrade);
                     }
                 }
             }
@@ -132,10 +132,9 @@ namespace Telranix.Grades
 					{
 						if (cacheInfo.HasExpirationDateUtc)
 						{
-							var lastWriteTimeUtc = fileInfo.LastWriteTimeUtc;
                             // Written before the expiration mark means the page predates it, so it
                             // must be refetched.
-                            if(cacheInfo.ExpirationDateUtc > lastWriteTimeUtc)
+                            if(cacheInfo.ExpirationDateUtc > fileInfo.LastWriteTimeUtc)
                             {
                                 return false;
                             }
@@ -247,8 +246,7 @@ namespace Telranix.Grades
                     retries += 1;
 					if (this.p_loggedIn)
 					{
-                        var tURL = RelativeUrl(credentials, url);
-                        result = await GetHtmlAsync(tURL, false, credentials, student, cacheInfo, allowRedirect);
+                        result = await GetHtmlAsync(RelativeUrl(credentials, url), false, credentials, student, cacheInfo, allowRedirect);
                         // Auto-redirect is off in the handler, so redirects are followed here by
                         // hand until a response has none.
                         if (allowRedirect)
@@ -297,15 +295,13 @@ namespace Telranix.Grades
                 // under that student's folder.
                 if(result != null && student != null)
                 {
-                    var students = student.Students;
-                    var properStudentId = student.StudentId;
                     if (GetSelectedStudentId(student.Students, result) == student.StudentId)
 					{
-                        students.CurrentStudentId = properStudentId;
+                        student.Students.CurrentStudentId = student.StudentId;
                     }
                     else
                     {
-                        throw new Exception("Unable to select student " + properStudentId);
+                        throw new Exception("Unable to select student " + student.StudentId);
                     }
                 }
 				// Skipped by SaveCacheFile when result is null after all tries, so a failed fetch
@@ -341,8 +337,7 @@ namespace Telranix.Grades
 						result = await GetFormAsync(form, credentials, student, cacheInfo, allowRedirect);
                         if (!String.IsNullOrEmpty(result.RedirectUrl))
 						{
-							var redirectUrl = result.RedirectUrl;
-							result = await GetHtmlAsync(redirectUrl, true, credentials, student, cacheInfo, allowRedirect);
+							result = await GetHtmlAsync(result.RedirectUrl, true, credentials, student, cacheInfo, allowRedirect);
 						}
                         if (IsLoggedIn(credentials, result))
                         {
@@ -446,7 +441,7 @@ namespace Telranix.Grades
 			if (IsNetworkReachable())
 			{
 				HttpResponseMessage response = await this.httpClient.PostAsync(form.Action, form.GetPostContent());
-				string page = await ((HttpContent)response.Content).ReadAsStringAsync();
+				string page = await response.Content.ReadAsStringAsync();
 				string redirectUrl = this.GetRedirectUrl(form.Action, response);
 
 				return new HtmlResponse(form.Action, page, redirectUrl, false, cacheInfo, allowRedirect);
@@ -470,7 +465,7 @@ namespace Telranix.Grades
             if (IsNetworkReachable())
 			{
 				HttpResponseMessage response = await this.httpClient.GetAsync(url);
-                string page = await ((HttpContent)response.Content).ReadAsStringAsync();
+                string page = await response.Content.ReadAsStringAsync();
 				string redirectUrl = this.GetRedirectUrl(url, response);
 				return new HtmlResponse(url, page, redirectUrl, fromRedirect, cacheInfo, allowRedirect);
 			}

@@ -173,8 +173,7 @@ namespace Telranix.Grades
 			}
 			else
 			{
-				var str = (num % 100);
-				switch (str)
+				switch (num % 100)
 				{
 					case 11:
 					case 12:
