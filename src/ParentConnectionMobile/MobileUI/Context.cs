@@ -35,14 +35,14 @@ namespace ParentConnectionMobile.MobileUI {
 		/// </summary>
 		public Context RootContext {
 			get {
-				Context rootContext = this;
-				Context childContext = null;
-				while (rootContext != null) {
-					childContext = rootContext;
-					rootContext = rootContext.Parent;
+				Context context = this;
+				Context rootContext = null;
+				while (context != null) {
+					rootContext = context;
+					context = context.Parent;
 				}
 
-				return (Context)childContext;
+				return rootContext;
 			}
 		}
 
@@ -116,11 +116,11 @@ namespace ParentConnectionMobile.MobileUI {
 			ElementTypeInfo elementTypeInfo = Types [name];
 
 			if (elementTypeInfo != null) {
-				Element info = new Element (elementTypeInfo);
+				Element element = new Element (elementTypeInfo);
 				if (!String.IsNullOrEmpty (id)) {
-					info.SetId (this, id);
+					element.SetId (this, id);
 				}
-				return info.Instance;
+				return element.Instance;
 			}
 
 			return null;
@@ -415,10 +415,10 @@ namespace ParentConnectionMobile.MobileUI {
 
 			if (navigate) {
 				string href = appInstanceUrl.DefaultUrl;
-				Context tapped = await Navigation.NavigateAsync (this, href, "_root", animated);
+				Context newContext = await Navigation.NavigateAsync (this, href, "_root", animated);
 				// Reports failure when navigation hands back this same context rather than a new
 				// root.
-				result = tapped != this;
+				result = newContext != this;
 			}
 
 			return result;

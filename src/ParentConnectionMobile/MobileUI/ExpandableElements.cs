@@ -180,7 +180,7 @@ namespace ParentConnectionMobile.MobileUI
             if (convertType == typeof(string))
             {
                 // Strings need no parsing; the text passes through as it is, null included.
-                convertedValue = (string)Convert.ChangeType(stringValue, convertType);
+                convertedValue = Convert.ChangeType(stringValue, convertType);
                 return true;
             }
 

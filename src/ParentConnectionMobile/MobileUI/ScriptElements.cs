@@ -61,10 +61,10 @@ namespace ParentConnectionMobile.MobileUI
         private object p_sender;
         private object p_e;
 
-        public InlineScriptElement(ContextScript contextScript, string scriptContext, object sender, object e)
+        public InlineScriptElement(ContextScript contextScript, string scriptContent, object sender, object e)
         {
             p_contextScript = contextScript;
-            p_scriptContent = scriptContext;
+            p_scriptContent = scriptContent;
             p_sender = sender;
             p_e = e;
         }
