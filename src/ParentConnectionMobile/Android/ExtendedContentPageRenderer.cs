@@ -77,7 +77,7 @@ namespace ParentConnectionMobile.Android
                 // instead.
                 if (currentActivity != null)
                 {
-                    var activity = (Activity)this.currentActivity;
+                    var activity = this.currentActivity;
                     // The element must be an ExtendedContentPage. Any orientation other than
                     // Landscape or Portrait leaves the current request unchanged.
                     switch (((ExtendedContentPage)this.Element).Orientation)
@@ -106,7 +106,7 @@ namespace ParentConnectionMobile.Android
             {
                 if (currentActivity != null)
                 {
-                    var activity = (Activity)this.currentActivity;
+                    var activity = this.currentActivity;
                     // Unspecified returns orientation to the system, so the next page is not
                     // locked to this page's orientation.
                     activity.RequestedOrientation = ScreenOrientation.Unspecified;

@@ -71,10 +71,10 @@ namespace ParentConnectionMobile.Android
                             global::Android.Support.V7.Widget.ActionMenuView actionView = (global::Android.Support.V7.Widget.ActionMenuView)view;
                             for (int j = 0; j < actionView.ChildCount; j++)
                             {
-                                var actionView2 = actionView.GetChildAt(j);
-                                if (actionView2 is AppCompatTextView)
+                                var menuItemView = actionView.GetChildAt(j);
+                                if (menuItemView is AppCompatTextView)
                                 {
-                                    var button = (AppCompatTextView)actionView2;
+                                    var button = (AppCompatTextView)menuItemView;
                                     button.SetTextColor(tintColor);
                                     var drawables = button.GetCompoundDrawables();
                                     foreach (var drawable in drawables)

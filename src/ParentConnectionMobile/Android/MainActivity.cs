@@ -128,9 +128,7 @@ namespace ParentConnectionMobile.Android
             AndroidWindow.MainWindow = this.Window;
             AndroidWindow.SupportActionBar = SupportActionBar;
 
-            var app = new App();
-			
-			LoadApplication(app);    // This is the call that loads a Xamarin.Forms App created in the portable code.
+			LoadApplication(new App());    // This is the call that loads a Xamarin.Forms App created in the portable code.
         }
     }
 

@@ -37,18 +37,16 @@ namespace ParentConnectionMobile.Android
             RoundedBoxView box = (RoundedBoxView)Element;
             Rect rect = new Rect();
             GetDrawingRect(rect);
-            // Rect is a reference type, so insetRect is the same object as rect. Inset therefore
-            // shrinks both, and the outline below is drawn on the inset bounds too. For example, a
-            // 100x40 view with thickness 2 gives (2,2)-(98,38), and the 2-pixel stroke straddles
-            // that edge.
-            var insetRect = rect;
-            insetRect.Inset((int)box.StrokeThickness, (int)box.StrokeThickness);
+            // Inset shrinks rect itself, so the outline below is drawn on the inset bounds too. For
+            // example, a 100x40 view with thickness 2 gives (2,2)-(98,38), and the 2-pixel stroke
+            // straddles that edge.
+            rect.Inset((int)box.StrokeThickness, (int)box.StrokeThickness);
             Paint paint = new Paint
             {
                 Color = box.Color.ToAndroid(),
                 AntiAlias = true
             };
-            canvas.DrawRoundRect(new RectF(insetRect), (float)box.CornerRadius, (float)box.CornerRadius, paint);
+            canvas.DrawRoundRect(new RectF(rect), (float)box.CornerRadius, (float)box.CornerRadius, paint);
             paint.Color = box.Stroke.ToAndroid();
             paint.StrokeWidth = (float)box.StrokeThickness;
             paint.SetStyle(Paint.Style.Stroke);
