@@ -687,12 +687,12 @@ namespace Telranix.Grades.txConnect
                                     // 3 and this page shows 1, 2 and 3, they become 4, 5 and 6,
                                     // which keeps cycles from different semesters distinct in
                                     // grades.Cycles.
-                                    int i = TryConvert.GetInt(text, -1);
-                                    if (i <= maxCycleNumber)
+                                    int cycleNumber = TryConvert.GetInt(text, -1);
+                                    if (cycleNumber <= maxCycleNumber)
                                     {
-                                        i = maxCycleNumber + i;
+                                        cycleNumber = maxCycleNumber + cycleNumber;
                                     }
-                                    cycleNumbers.Add(i);
+                                    cycleNumbers.Add(cycleNumber);
                                     isCurrentCycleNumbers.Add(cell.HasCssClass("current_cycle"));
                                 }
                             }
@@ -873,16 +873,15 @@ namespace Telranix.Grades.txConnect
             {
                 if (!p_blankGradesInitialized)
                 {
-                    string showBlankGradesControl = p_cbBlankGradeControl;
-                    if (!String.IsNullOrEmpty(showBlankGradesControl))
+                    if (!String.IsNullOrEmpty(p_cbBlankGradeControl))
                     {                        
-                        var showBlankGradesElement = p_form.GetElement(showBlankGradesControl);
+                        var showBlankGradesElement = p_form.GetElement(p_cbBlankGradeControl);
                         // <input id="c062_CTL_StudentGradesRead_cbBlankGradeControl" type="checkbox" name="c062$CTL_StudentGradesRead$cbBlankGradeControl" onclick="javascript:setTimeout('__doPostBack(\'c062$CTL_StudentGradesRead$cbBlankGradeControl\',\'\')', 0)" />
                         if ((showBlankGradesElement != null)
                             && (showBlankGradesElement.Value != "on")
                             && (!String.IsNullOrEmpty(showBlankGradesElement.Script)))
                         {
-                            var postBack = new AspNetPostBack(p_form, showBlankGradesControl, "on");
+                            var postBack = new AspNetPostBack(p_form, p_cbBlankGradeControl, "on");
                             if (postBack.Script.IsDoPostBack)
                             {
                                 p_showBlankGradesForm = postBack.GetForm();
@@ -1061,7 +1060,6 @@ namespace Telranix.Grades.txConnect
         {
             if (semester != null)
             {
-                var page = semester.Parent.Page;
                 if (semester.Selected)
                 {
                     return semester.Parent.Page;
@@ -1098,19 +1096,18 @@ namespace Telranix.Grades.txConnect
         {
             if (tabPage != null)
             {
-                var page = tabPage.Parent.Page;
                 if (tabPage.Selected)
                 {
                     return tabPage.Parent.Page;
                 }
                 else
                 {
-                    var semesterPage = await RequestFormAsync(tabPage.Parent.Credentials, tabPage.GetForm(), tabPage.Parent.Student, cacheInfo, allowRedirect);
+                    var page = await RequestFormAsync(tabPage.Parent.Credentials, tabPage.GetForm(), tabPage.Parent.Student, cacheInfo, allowRedirect);
                     if (fixHtml)
                     {
-                        FixHtml(semesterPage);
+                        FixHtml(page);
                     }
-                    return semesterPage;
+                    return page;
                 }
             }
             return null;
@@ -1120,11 +1117,11 @@ namespace Telranix.Grades.txConnect
         {
             CycleInfo cycleInfo = await GetCycleInfoAsync(credentials, student);
             HtmlResponse page = await RequestPageAsync(credentials, "Attendance/Attendance.aspx", student, Cache("Attendance-Default", cycleInfo), false);
-            DateTime lastModifiedDate0 = GetLastModifiedDate(page);
+            DateTime lastModifiedDate = GetLastModifiedDate(page);
             HtmlForm defaultPageForm = page.Forms.AspNetForm();
             AttendanceEvents events = new AttendanceEvents();
             Tabs tabs = new Tabs(credentials, student, page, defaultPageForm);
-            SchoolYear schoolYear = new SchoolYear(lastModifiedDate0);
+            SchoolYear schoolYear = new SchoolYear(lastModifiedDate);
 
             //a tab named "Detailed Attendance" shows attendance codes
             //if that grid has no codes then check the calendar view
@@ -1428,30 +1425,30 @@ namespace Telranix.Grades.txConnect
             {
                 string monthName = "";
 
-                HtmlNodes hrefs = container.Find("table.calendar a");
-                if (hrefs.Count > 0)
+                HtmlNodes links = container.Find("table.calendar a");
+                if (links.Count > 0)
                 {
                     monthName = container.Find("table.calendar table.calendar td").ImmediateText().FixWhiteSpace();
                 }
 
-                foreach (HtmlNode href in hrefs)
+                foreach (HtmlNode link in links)
                 {
-                    var aspNetPostBack = new AspNetPostBack(calendarSemesterPageForm, href.GetDecodedAttributeValue("href"));
+                    var aspNetPostBack = new AspNetPostBack(calendarSemesterPageForm, link.GetDecodedAttributeValue("href"));
                     if (aspNetPostBack.Script.IsDoPostBack)
                     {
-                        string eventDateDesc = href.DecodedInnerText().FixWhiteSpace();
+                        string eventDateDesc = link.DecodedInnerText().FixWhiteSpace();
                         HtmlForm attendanceNotePostback = aspNetPostBack.GetForm();
                         // Each highlighted day is a separate postback. Its result is cached per
                         // day text and month name under the current last-modified stamp.
                         HtmlResponse attendanceEventResult = await RequestFormAsync(credentials, attendanceNotePostback, student, Cache("Attendance-" + eventDateDesc + "-" + monthName, cycleInfo), false);
-                        HtmlNodes events2 = attendanceEventResult.Find("div.popup_dialog");
-                        if (events2.Count > 0)
+                        HtmlNodes popups = attendanceEventResult.Find("div.popup_dialog");
+                        if (popups.Count > 0)
                         {
-                            foreach (HtmlNode event2 in events2)
+                            foreach (HtmlNode popup in popups)
                             {
                                 //Only text lines containing " : " carry an attendance code; the period is not included
                                 //so it is left empty.
-                                foreach (HtmlNode childNode in event2.ChildNodes)
+                                foreach (HtmlNode childNode in popup.ChildNodes)
                                 {
                                     if (childNode.NodeType == HtmlNodeType.Text)
                                     {
