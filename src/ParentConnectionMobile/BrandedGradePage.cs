@@ -258,12 +258,12 @@ namespace ParentConnectionMobile
                             GradeAPIManager gradeAPI = GradeAPIManager.GetGradeAPI(c);
                             StudentPage studentPage = new StudentPage(false, gradeAPI, c, student);
 
-                            switch (PlatformInfo.OS)
+                            switch (Device.OS)
                             {
-                                case RuntimePlatform.iOS:
+                                case TargetPlatform.iOS:
                                     studentPage.TintColor = Color.FromHex("#FF8500");
                                     break;
-                                case RuntimePlatform.Android:
+                                case TargetPlatform.Android:
                                     studentPage.TabBackgroundColor = Context.NavigationPage.BarBackgroundColor;
                                     if (Context.NavigationPage.BarTextColor != Color.White)
                                         studentPage.BarTextColor = Context.NavigationPage.BarTextColor;

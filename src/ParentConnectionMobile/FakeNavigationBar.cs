@@ -12,7 +12,7 @@ namespace ParentConnectionMobile
             display = new Display();
             this.HeightRequest = display.NavigationBarHeight;
 
-            if (PlatformInfo.OS == TargetPlatform.Other)
+            if (Device.OS == TargetPlatform.Other)
             {
                 var spacerHeight = display.StatusBarHeight;
                 this.Padding = new Thickness(0, spacerHeight, 0, 0);
@@ -26,7 +26,7 @@ namespace ParentConnectionMobile
 
         protected override SizeRequest OnMeasure(double widthConstraint, double heightConstraint)
         {
-            if (PlatformInfo.OS == TargetPlatform.Other)
+            if (Device.OS == TargetPlatform.Other)
             {
                 var barHeight = display.NavigationBarHeight;
                 var statusBarHeight = display.StatusBarHeight;

@@ -13,7 +13,7 @@ namespace ParentConnectionMobile
         {
             display = new Display();
 
-            if (PlatformInfo.OS == TargetPlatform.Other)
+            if (Device.OS == TargetPlatform.Other)
             {
                 var spacerHeight = display.StatusBarHeight;
                 this.HeightRequest = spacerHeight;
@@ -26,7 +26,7 @@ namespace ParentConnectionMobile
 
         protected override SizeRequest OnMeasure(double widthConstraint, double heightConstraint)
         {
-            if (PlatformInfo.OS == TargetPlatform.Other)
+            if (Device.OS == TargetPlatform.Other)
             {
                 // Re-read on every measure so the spacer follows status bar height changes.
                 var statusBarHeight = display.StatusBarHeight;

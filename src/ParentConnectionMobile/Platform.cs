@@ -55,30 +55,3 @@ namespace ParentConnectionMobile
         public double NavigationBarHeight { get { return 56; } }
     }
 }
-
-namespace Xamarin.Forms
-{
-    /// <summary>
-    /// The platform the app runs on, as a TargetPlatform (Device.RuntimePlatform gives a string).
-    /// </summary>
-    public static class PlatformInfo
-    {
-        public static TargetPlatform OS
-        {
-            get
-            {
-                TargetPlatform platform;
-                return System.Enum.TryParse(Device.RuntimePlatform, out platform) ? platform : TargetPlatform.Other;
-            }
-        }
-    }
-
-    /// <summary>
-    /// TargetPlatform values usable as switch constants against PlatformInfo.OS.
-    /// </summary>
-    public static class RuntimePlatform
-    {
-        public const TargetPlatform iOS = TargetPlatform.iOS;
-        public const TargetPlatform Android = TargetPlatform.Android;
-    }
-}

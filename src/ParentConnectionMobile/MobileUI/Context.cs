@@ -433,7 +433,7 @@ namespace ParentConnectionMobile.MobileUI {
                     // On Android colours apply only while this page, or its child's page, is on
                     // top, so a background context does not recolour the bar; other platforms
                     // always apply.
-                    if (PlatformInfo.OS == RuntimePlatform.Android) {
+                    if (Xamarin.Forms.Device.OS == TargetPlatform.Android) {
                         Page currentPage = navigationPage.CurrentPage;
                         if (currentPage == page) {
                             applyColors = true;

@@ -50,7 +50,7 @@ namespace ParentConnectionMobile.MobileUI
 		public string OS {
 			get {
 				if (p_os == null) {
-					p_os = PlatformInfo.OS.ToString ();
+					p_os = Device.OS.ToString ();
 				}
 				return p_os;
 			}

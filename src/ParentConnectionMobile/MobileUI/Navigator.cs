@@ -114,7 +114,7 @@ namespace ParentConnectionMobile.MobileUI
         {
             get
             {
-                return Xamarin.Forms.PlatformInfo.OS.ToString();
+                return Xamarin.Forms.Device.OS.ToString();
             }
         }
 
