@@ -13,15 +13,14 @@ namespace ParentConnectionMobile
         /// </summary>
         public CalendarPage()
         {
-            // Despite its name, week is used as the month number. The calendar shows the current
-            // month.
-            int week = DateTime.Today.Month;
+            // The calendar shows the current month.
+            int month = DateTime.Today.Month;
             int year = DateTime.Today.Year;
-            int daysInMonth = DateTime.DaysInMonth(year, week);
+            int daysInMonth = DateTime.DaysInMonth(year, month);
             DayOfWeek[] weekDays = (DayOfWeek[])Enum.GetValues(typeof(DayOfWeek));
 
-            DateTime firstDayOfMonth = new DateTime(year, week, 1);
-            DateTime lastDayOfMonth = new DateTime(year, week, daysInMonth);
+            DateTime firstDayOfMonth = new DateTime(year, month, 1);
+            DateTime lastDayOfMonth = new DateTime(year, month, daysInMonth);
 
             DayOfWeek firstWeekDay = firstDayOfMonth.DayOfWeek;
             DayOfWeek lastWeekDay = lastDayOfMonth.DayOfWeek;

@@ -49,8 +49,7 @@ namespace ParentConnectionMobile
                         initialIndex = 0;
                     }
                 }
-                var firstCredentials = credentialsCollection[initialIndex];
-                return await this.GetCredentialsPageAsync(firstCredentials);
+                return await this.GetCredentialsPageAsync(credentialsCollection[initialIndex]);
             }
             else
             {
@@ -71,9 +70,9 @@ namespace ParentConnectionMobile
                 Students students = await gradeAPI.APIBase.GetStudentsAsync(credentials);
                 return await this.GetStudentsPageAsync(gradeAPI, credentials, students);
             }
-            catch (LoginFailedException licex)
+            catch (LoginFailedException ex)
             {
-                if (licex != null)
+                if (ex != null)
                 {
                     LoginCredentialsCollection credentialsCollection = credentials.Parent;
                     int index = credentialsCollection.IndexOf(credentials.UserId);

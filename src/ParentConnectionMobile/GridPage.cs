@@ -103,14 +103,14 @@ namespace ParentConnectionMobile
         {
             if (p_gridOptions != null)
             {
-                int initialize = 0;
+                int selectedIndex = 0;
                 if (this.Content != null && this.Content is PagedCarouselLayout)
                 {
-                    initialize = ((PagedCarouselLayout)this.Content).SelectedIndex;
+                    selectedIndex = ((PagedCarouselLayout)this.Content).SelectedIndex;
                 }
                 this.p_gestureRecognizers.Clear();
                 PagedCarouselLayout carouselLayout = GetCarouselLayout(p_context, p_gridOptions, p_pageSize.Width, p_pageSize.Height);
-                carouselLayout.SelectedIndex = Math.Min(Math.Max(initialize, 0), carouselLayout.Children.Count - 1);
+                carouselLayout.SelectedIndex = Math.Min(Math.Max(selectedIndex, 0), carouselLayout.Children.Count - 1);
                 this.Content = carouselLayout;
             }
             this.refreshLayout = false;
@@ -241,20 +241,20 @@ namespace ParentConnectionMobile
             label.VerticalOptions = LayoutOptions.Start;
             // Tapping the label or the icon navigates the same way. Each needs its own recognizer.
             // They are also kept in the page's list, which holds the current layout's only.
-            TapGestureRecognizer tapRecognizer = new TapGestureRecognizer();
-            tapRecognizer.Tapped += async (s, e) =>
+            TapGestureRecognizer labelTapRecognizer = new TapGestureRecognizer();
+            labelTapRecognizer.Tapped += async (s, e) =>
             {
                 await ParentConnectionMobile.MobileUI.Navigation.TapNavigateAsync(p_context, href, hrefTarget);
             };
-            label.GestureRecognizers.Add(tapRecognizer);
-            this.p_gestureRecognizers.Add(tapRecognizer);
-            TapGestureRecognizer tapRecognizer2 = new TapGestureRecognizer();
-            tapRecognizer2.Tapped += async (s, e) =>
+            label.GestureRecognizers.Add(labelTapRecognizer);
+            this.p_gestureRecognizers.Add(labelTapRecognizer);
+            TapGestureRecognizer iconTapRecognizer = new TapGestureRecognizer();
+            iconTapRecognizer.Tapped += async (s, e) =>
             {
                 await ParentConnectionMobile.MobileUI.Navigation.TapNavigateAsync(p_context, href, hrefTarget);
             };
-            icon.GestureRecognizers.Add(tapRecognizer2);
-            this.p_gestureRecognizers.Add(tapRecognizer2);
+            icon.GestureRecognizers.Add(iconTapRecognizer);
+            this.p_gestureRecognizers.Add(iconTapRecognizer);
 
             if (!string.IsNullOrEmpty(gridOptions.FontFamily))
             {

@@ -124,22 +124,22 @@ namespace ParentConnectionMobile
             // At least one column, even when one item is wider than the space.
             int columns = 1;
             Columns = columns;
-            double columnWidth = 0;
+            double totalWidth = 0;
             // Counts how many items fit side by side with strict less-than, so an exact fit drops
             // a column. For example, width 100, item 30 and spacing 5 give 30 and 65, then 100
             // stops the loop, so two columns. This loop only ends if the item width or the spacing
             // is positive.
             do
             {
-                columnWidth = (columns * itemWidth) + ((columns - 1) * horizontalSpacing);
+                totalWidth = (columns * itemWidth) + ((columns - 1) * horizontalSpacing);
 
-                if (columnWidth < width)
+                if (totalWidth < width)
                 {
                     Columns = columns;
                     columns++;
                 }
 
-            } while (columnWidth < width);
+            } while (totalWidth < width);
 
             int rows = 1;
             Rows = rows;
