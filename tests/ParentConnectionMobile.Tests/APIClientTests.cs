@@ -14,13 +14,13 @@ namespace ParentConnectionMobile.Tests
     public class APIClientTests : IDisposable
     {
         static readonly string Content = Path.Combine(AppContext.BaseDirectory, "content");
-        readonly string cachePath = Path.Combine(Path.GetTempPath(), "l1-" + Guid.NewGuid().ToString("N"));
+        readonly string cachePath = Path.Combine(Path.GetTempPath(), "apiclient-" + Guid.NewGuid().ToString("N"));
         readonly List<string> files = new List<string>();
 
         // Writes a file into the served content folder and gives its relative URL.
         string Write(string name, string text)
         {
-            name ??= "l1-" + Guid.NewGuid().ToString("N") + ".xml";
+            name ??= "apiclient-" + Guid.NewGuid().ToString("N") + ".xml";
             File.WriteAllText(Path.Combine(Content, name), text);
             files.Add(name);
             return name;
@@ -42,7 +42,7 @@ namespace ParentConnectionMobile.Tests
             var (app, root) = await StandInServers.Servers.StartAsync();
             var client = Client(root);
             var page = Write(null, "<Label Text=\"one\"/>");
-            var json = Write("l1-" + Guid.NewGuid().ToString("N") + ".json", "{\"Columns\": 4}");
+            var json = Write("apiclient-" + Guid.NewGuid().ToString("N") + ".json", "{\"Columns\": 4}");
 
             var first = await client.GetAsync(page);
             Assert.Equal("<Label Text=\"one\"/>", first.ResponseString);
@@ -124,7 +124,7 @@ namespace ParentConnectionMobile.Tests
         {
             // The stand-in server plus an endpoint that answers with the fields and files it parsed.
             var app = StandInServers.Servers.Build("http://127.0.0.1:0");
-            app.MapPost("/l1-upload", async (HttpRequest request) =>
+            app.MapPost("/upload", async (HttpRequest request) =>
             {
                 var form = await request.ReadFormAsync();
                 return string.Join(",", form.Keys.Select(k => k + "=" + form[k]).Concat(form.Files.Select(f => f.Name + ":" + f.FileName)));
@@ -137,7 +137,7 @@ namespace ParentConnectionMobile.Tests
             data.AddValue("Title", "My photo");
             data.Add(new HttpFile("Upload", upload, "text/plain"));
 
-            var response = await Client(app.Urls.First() + "/").PostAsync("l1-upload", data);
+            var response = await Client(app.Urls.First() + "/").PostAsync("upload", data);
             await app.StopAsync();
             Assert.Equal("Title=My photo,Upload:my photo.txt", response.ResponseString);
         }
