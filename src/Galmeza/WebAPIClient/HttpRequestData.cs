@@ -501,8 +501,8 @@ namespace Galmeza.WebAPIClient
 			StringBuilder sb = null;
 			for (int i = 0; i < input.Length; i++) {
 				char c = input [i];
-				// Control characters other than tab, DEL and the quote are written as "%xx" (0x0A
-				// gives "%0a"); the first one also takes the characters before it.
+				// Control characters other than tab, and also DEL and the quote, are written as "%xx"
+				// (0x0A gives "%0a"); the first one also takes the characters before it.
 				if (((c < ' ') && (c != 9)) || (c == 127) || (c == '"')) {
 					StringBuilderAppend ((sb == null ? input.Substring (0, i) : "") + String.Format ("%{0:x2}", (int)c), ref sb);
 				} else if (sb != null) {
